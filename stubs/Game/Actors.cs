@@ -1,4 +1,4 @@
-// Stand-in for the game's enemies and players (R.E.P.O. can't be had here): enemy parts with stun, freeze and agent
+// Stand-in for the game's enemies and players (the game can't be had here): enemy parts with stun, freeze and agent
 // timers that run down and a health that a hurt lowers; player avatars, their visuals, health and grabber; the local
 // PlayerController whose input and speed can be held; the directors that list them; the camera aim.
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the game's weapons (R.E.P.O. can't be had here): HurtCollider hurting, stunning or killing what is
+// Stand-in for the game's weapons (the game can't be had here): HurtCollider hurting, stunning or killing what is
 // inside its box, the gun firing its bullet prefab along a raycast from its muzzle, the bullet, the grenade.
 using System.Collections.Generic;
 using Photon.Pun;

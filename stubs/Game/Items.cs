@@ -1,4 +1,4 @@
-// Stand-in for the game's item types (R.E.P.O. can't be had here): item assets, attributes, a toggle a player flips,
+// Stand-in for the game's item types (the game can't be had here): item assets, attributes, a toggle a player flips,
 // a battery that drains while active, grab state with physics overrides, the zero-gravity orb and sounds.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the game's SemiFunc helpers and HUD singletons (R.E.P.O. can't be had here).
+// Stand-in for the game's SemiFunc helpers and HUD singletons (the game can't be had here).
 using System.Collections.Generic;
 using Photon.Pun;
 using TMPro;

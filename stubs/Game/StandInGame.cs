@@ -1,4 +1,4 @@
-// Stand-in for the game's level and vanilla content (R.E.P.O. can't be had here): Boot builds the item prefabs that
+// Stand-in for the game's level and vanilla content (the game can't be had here): Boot builds the item prefabs that
 // the builders load from Resources, a floor, the camera, HUD, directors and the local player; SpawnEnemy, SpawnPlayer
 // and SpawnItem add more.
 using System;
@@ -15,7 +15,7 @@ public static class StandInGame
 {
     /// <summary>The game's multiplayer switch (read by SemiFunc.IsMultiplayer).</summary>
     public static bool Multiplayer;
-    public const int LayerDefault = 0, LayerPlayer = 8, LayerEnemy = 9, LayerPhysGrabObject = 16;
+    public const int LayerDefault = 0, LayerPlayer = 17, LayerEnemy = 18, LayerPhysGrabObject = 16;   // as core's LayerMask names them
     public const string OrbPath = "Items/Item Orb Zero Gravity", GunPath = "Items/Item Gun Tranq", GrenadePath = "Items/Item Grenade Explosive";
     public static GameObject Floor { get; private set; }
     static Mesh cube, sphere, cylinder;
