@@ -51,6 +51,8 @@ internal static class GunItemBuilder
         var gun = clone.GetComponent<ItemGun>();
         if (gun != null && gun.bulletPrefab != null)
         {
+            // The bullet prefab is shared with the tranq gun, so the Disco Gun disarms its own copy.
+            gun.bulletPrefab = Object.Instantiate(gun.bulletPrefab, GrenadeItemBuilder.PrefabHolder().transform);
             // The bullet makes its target dance. It doesn't hurt, stun or kill.
             foreach (var hurtCollider in gun.bulletPrefab.GetComponentsInChildren<HurtCollider>(true))
             {
