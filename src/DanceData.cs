@@ -26,7 +26,7 @@ internal static class DanceData
         { 0.08f, 0.08f, 0.15f, 0.08f }, { -1f, -1f, -0.8f, -1f }, { 0f, 0f, 0.45f, 0f }, { 1f, 1f, 0.8f, 1f },
         // twist, sway
         { 15f, 0f, -15f, 0f }, { -0.08f, 0f, 0.08f, 0f },
-        // bounce, nod, tilt: filled per half beat below
+        // bounce and nod: filled below from a wave on every beat; tilt
         { 0f, 0f, 0f, 0f }, { 0f, 0f, 0f, 0f }, { 8f, 0f, -8f, 0f },
     };
 
