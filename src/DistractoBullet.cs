@@ -39,8 +39,8 @@ public class DistractoBullet : MonoBehaviour
         learned = true;
     }
 
-    // The gun sets hitPosition and bulletHit before the bullet's first frame. A bullet that no
-    // Disco Gun fired (the prefab is the tranquilizer gun's too) is left alone.
+    // The gun sets hitPosition and bulletHit before the bullet's first frame. A bullet with no
+    // Disco Gun's muzzle beside it is left alone.
     private void Impact()
     {
         if (done || !learned || bullet == null || !bullet.bulletHit) return;
