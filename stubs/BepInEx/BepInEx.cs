@@ -23,30 +23,15 @@ namespace BepInEx
         }
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInDependency : Attribute
-    {
-        [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
-        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) : this(DependencyGUID) { }
-    }
-
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
-        public override string ToString() => $"{Metadata?.Name} {Metadata?.Version}";
     }
 
     public static class Paths
     {
         /// <summary>Settable; defaults to ./BepInEx/config under the current directory.</summary>
         public static string ConfigPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
-        public static string BepInExRootPath => Path.GetDirectoryName(ConfigPath);
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -59,7 +44,7 @@ namespace BepInEx
         {
             BepInPlugin meta = GetType().GetCustomAttribute<BepInPlugin>()
                 ?? throw new InvalidOperationException($"{GetType().Name} has no [BepInPlugin] attribute");
-            Info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location, Instance = this };
+            Info = new PluginInfo { Location = GetType().Assembly.Location };
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true);
         }
@@ -70,7 +55,6 @@ namespace BepInEx.Bootstrap
 {
     public static class Chainloader
     {
-        public static readonly Dictionary<string, PluginInfo> PluginInfos = new Dictionary<string, PluginInfo>();
         public static GameObject ManagerObject { get; private set; }
 
         /// <summary>Adds each [BepInPlugin] type of the assembly to "BepInEx_Manager" (kept across scenes), as BepInEx does.</summary>
@@ -93,7 +77,6 @@ namespace BepInEx.Bootstrap
                 if (meta == null) continue;
                 log.LogInfo($"Loading [{meta.Name} {meta.Version}]");
                 var plugin = (BaseUnityPlugin)ManagerObject.AddComponent(t);
-                PluginInfos[meta.GUID] = plugin.Info;
                 loaded.Add(plugin);
             }
             return loaded;

@@ -24,34 +24,7 @@ namespace BepInEx.Configuration
     {
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
         public string Description { get; }
-        public AcceptableValueBase AcceptableValues { get; }
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
-        { Description = description ?? ""; AcceptableValues = acceptableValues; }
-    }
-
-    public abstract class AcceptableValueBase
-    {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-        public abstract object Clamp(object value);
-        public abstract string ToDescriptionString();
-    }
-
-    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
-    {
-        public T MinValue { get; }
-        public T MaxValue { get; }
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
-        {
-            if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue must not be below minValue");
-            MinValue = minValue; MaxValue = maxValue;
-        }
-        public override object Clamp(object value)
-        {
-            var v = (T)value;
-            return v.CompareTo(MinValue) < 0 ? MinValue : v.CompareTo(MaxValue) > 0 ? MaxValue : v;
-        }
-        public override string ToDescriptionString() => $"# Acceptable value range: From {MinValue} to {MaxValue}";
+        public ConfigDescription(string description) { Description = description ?? ""; }
     }
 
     public abstract class ConfigEntryBase
@@ -72,26 +45,22 @@ namespace BepInEx.Configuration
             try { BoxedValue = ConfigFile.Read(value, SettingType); }
             catch (Exception) { Logging.Logger.CreateLogSource("BepInEx").LogWarning($"Config value of setting \"{Definition}\" could not be parsed and will be ignored: {value}"); }
         }
-        protected object ClampValue(object v) => Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(v) : v;
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         T m_Value;
-        public event EventHandler SettingChanged;
 
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(file, definition, typeof(T), defaultValue, description) { m_Value = (T)ClampValue(defaultValue); }
+            : base(file, definition, typeof(T), defaultValue, description) { m_Value = defaultValue; }
 
         public T Value
         {
             get => m_Value;
             set
             {
-                value = (T)ClampValue(value);
                 if (Equals(m_Value, value)) return;
                 m_Value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
             }
         }
@@ -106,7 +75,6 @@ namespace BepInEx.Configuration
         readonly List<ConfigDefinition> order = new List<ConfigDefinition>();
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public ConfigEntryBase this[string section, string key] => entries[new ConfigDefinition(section, key)];
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
@@ -117,8 +85,6 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
-            => Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
 
         public ConfigEntry<T> Bind<T>(ConfigDefinition definition, T defaultValue, ConfigDescription configDescription = null)
         {
@@ -165,7 +131,6 @@ namespace BepInEx.Configuration
                     foreach (string l in e.Description.Description.Split('\n')) if (l.Trim().Length > 0) sb.AppendLine("# " + l.Trim());
                     sb.AppendLine($"# Setting type: {e.SettingType.Name}");
                     sb.AppendLine($"# Default value: {Write(e.DefaultValue, e.SettingType)}");
-                    if (e.Description.AcceptableValues != null) sb.AppendLine(e.Description.AcceptableValues.ToDescriptionString());
                     sb.AppendLine($"{d.Key} = {e.GetSerializedValue()}");
                 }
                 else sb.AppendLine($"{d.Key} = {orphans[d]}");

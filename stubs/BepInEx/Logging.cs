@@ -1,17 +1,16 @@
 // Stand-in for BepInEx.Logging (BepInEx can't be had here): log sources that print "[Level  :Source] text" to the
-// console and raise LogEvent; every entry is also kept in Logger.History for tests.
+// console; every entry is also kept in Logger.History for tests.
 using System;
 using System.Collections.Generic;
 
 namespace BepInEx.Logging
 {
     [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Error = 2, Warning = 4, Info = 16, Debug = 32 }
 
-    public interface ILogSource : IDisposable
+    public interface ILogSource
     {
         string SourceName { get; }
-        event EventHandler<LogEventArgs> LogEvent;
     }
 
     public class LogEventArgs : EventArgs
@@ -26,7 +25,6 @@ namespace BepInEx.Logging
     public class ManualLogSource : ILogSource
     {
         public string SourceName { get; }
-        public event EventHandler<LogEventArgs> LogEvent;
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
         public void Log(LogLevel level, object data)
@@ -34,21 +32,16 @@ namespace BepInEx.Logging
             var e = new LogEventArgs(data, level, this);
             lock (Logger.History) Logger.History.Add(e);
             if (Logger.PrintToConsole) Console.WriteLine(e.ToString());
-            LogEvent?.Invoke(this, e);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
-        public void Dispose() => Logger.Sources.Remove(this);
     }
 
     public static class Logger
     {
-        public static readonly List<ILogSource> Sources = new List<ILogSource>();
         /// <summary>Stub-only: every entry logged through any source, oldest first (cleared by StandInGame.Boot).</summary>
         public static readonly List<LogEventArgs> History = new List<LogEventArgs>();
         /// <summary>Stub-only: print entries to Console (on by default).</summary>
@@ -56,9 +49,7 @@ namespace BepInEx.Logging
 
         public static ManualLogSource CreateLogSource(string sourceName)
         {
-            var s = new ManualLogSource(sourceName);
-            Sources.Add(s);
-            return s;
+            return new ManualLogSource(sourceName);
         }
 
         /// <summary>Stub-only: the logged lines, formatted as printed.</summary>

@@ -33,7 +33,6 @@ public class Enemy : MonoBehaviour
     public bool HasStateStunned => StateStunned != null;
     public bool HasRigidbody => Rigidbody != null;
     public bool HasNavMeshAgent => NavMeshAgent != null;
-    public bool Frozen => FreezeTimer > 0f;
 
     public void Freeze(float time) => FreezeTimer = time;
     void Update() => FreezeTimer = Mathf.Max(0f, FreezeTimer - Time.deltaTime);
@@ -42,7 +41,6 @@ public class Enemy : MonoBehaviour
 public class EnemyStateStunned : MonoBehaviour
 {
     public float stunTimer;
-    public bool Stunned => stunTimer > 0f;
     public void Set(float time) => stunTimer = time;
     void Update() => stunTimer = Mathf.Max(0f, stunTimer - Time.deltaTime);
 }
@@ -50,21 +48,19 @@ public class EnemyStateStunned : MonoBehaviour
 public class EnemyRigidbody : MonoBehaviour
 {
     public Rigidbody rb;
-    public Enemy enemy;
     void Awake() { if (rb == null) rb = GetComponent<Rigidbody>(); }
 }
 
 public class EnemyNavMeshAgent : MonoBehaviour
 {
     public float stopTimer;
-    public bool IsStopped => stopTimer > 0f;
     public void Stop(float time) => stopTimer = time;
     void Update() => stopTimer = Mathf.Max(0f, stopTimer - Time.deltaTime);
 }
 
 public class EnemyHealth : MonoBehaviour
 {
-    public int health = 100, healthCurrent = 100, hurtCount;
+    public int healthCurrent = 100, hurtCount;
     public bool dead;
     public Enemy enemy;
     /// <summary>Stub-only: never hurt nor killed.</summary>
@@ -98,7 +94,6 @@ public class PlayerAvatar : MonoBehaviour
 {
     public static PlayerAvatar instance;
     public bool isLocal, isDisabled, deadSet;
-    public string playerName = "Player";
     public PhotonView photonView;
     public PlayerAvatarVisuals playerAvatarVisuals;
     public PhysGrabber physGrabber;
@@ -117,15 +112,11 @@ public class PlayerAvatar : MonoBehaviour
     public void Tumble(float time) => tumbleTimer = Mathf.Max(tumbleTimer, time);
 }
 
-public class PlayerAvatarVisuals : MonoBehaviour
-{
-    public PlayerAvatar playerAvatar;
-    public Animator animator;
-}
+public class PlayerAvatarVisuals : MonoBehaviour { }
 
 public class PlayerHealth : MonoBehaviour
 {
-    public int health = 100, maxHealth = 100;
+    public int health = 100;
     public PlayerAvatar playerAvatar;
 
     public void Hurt(int damage, bool savingGrace = false)
@@ -239,7 +230,6 @@ public class CameraAim : MonoBehaviour
 {
     public static CameraAim Instance;
     public float aimStopTimer, pitch;
-    public bool AimStopped => aimStopTimer > 0f;
 
     void Awake() => Instance = this;
     public void OverrideAimStop() => aimStopTimer = 0.1f;

@@ -13,11 +13,9 @@ public class HurtCollider : MonoBehaviour
     public float hitCooldown = 1f;
     /// <summary>Stub-only: above zero, targets within this distance of the centre are hit instead of inside the box.</summary>
     public float radius;
-    /// <summary>Stub-only: what this collider has hit since it was enabled.</summary>
-    public List<Object> hits = new List<Object>();
     readonly Dictionary<Object, float> lastHit = new Dictionary<Object, float>();
 
-    void OnEnable() { hits.Clear(); lastHit.Clear(); }
+    void OnEnable() { lastHit.Clear(); }
 
     void Update()
     {
@@ -49,7 +47,6 @@ public class HurtCollider : MonoBehaviour
     {
         if (lastHit.TryGetValue(target, out float t) && Time.time - t < hitCooldown) return false;
         lastHit[target] = Time.time;
-        hits.Add(target);
         return true;
     }
 
@@ -84,8 +81,6 @@ public class ItemGun : MonoBehaviour
     public bool batteryDrainFullBar;
     public int batteryDrainFullBars = 1;
     public Sound soundShoot = new Sound(), soundShootGlobal = new Sound(), soundNoAmmoClick = new Sound();
-    /// <summary>Stub-only: shots fired (bullets spawned) by this gun.</summary>
-    public int shotsFired;
     ItemBattery battery;
     ItemToggle toggle;
     PhotonView photonView;
@@ -137,7 +132,6 @@ public class ItemGun : MonoBehaviour
     [PunRPC]
     public void ShootBulletRPC(Vector3 hitPosition, bool hit, PhotonMessageInfo info = default)
     {
-        shotsFired++;
         Vector3 at = gunMuzzle != null ? gunMuzzle.position : transform.position;
         soundShoot.Play(at);
         soundShootGlobal.Play(at);
@@ -151,7 +145,7 @@ public class ItemGun : MonoBehaviour
     }
 }
 
-public class ItemGunTranq : MonoBehaviour { public float stunTime = 5f; }
+public class ItemGunTranq : MonoBehaviour { }
 
 // Spawned at the muzzle; its hurt collider moves to the hit point for a moment, then the bullet goes.
 public class ItemGunBullet : MonoBehaviour

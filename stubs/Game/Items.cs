@@ -22,8 +22,6 @@ public class Sound
 {
     public AudioClip[] Sounds = new AudioClip[0];
     public float Volume = 1f, Pitch = 1f, PitchRandom, SpatialBlend = 1f;
-    /// <summary>Stub-only: the clip the last Play picked.</summary>
-    [NonSerialized] public AudioClip LastPlayed;
 
     // A one-shot source at the place, routed to the game's sound group, removed when the clip is over.
     public AudioSource Play(Vector3 position, float volumeMultiplier = 1f)
@@ -31,7 +29,6 @@ public class Sound
         if (Sounds == null || Sounds.Length == 0) return null;
         AudioClip clip = Sounds[UnityEngine.Random.Range(0, Sounds.Length)];
         if (clip == null) return null;
-        LastPlayed = clip;
         var go = new GameObject("Sound " + clip.name);
         go.transform.position = position;
         var s = go.AddComponent<AudioSource>();
@@ -49,7 +46,7 @@ public class Sound
 public class AudioManager : MonoBehaviour
 {
     public static AudioManager instance;
-    public AudioMixerGroup SoundMasterGroup, MusicMasterGroup;
+    public AudioMixerGroup SoundMasterGroup;
     void Awake() => instance = this;
 }
 
@@ -68,13 +65,10 @@ public class ItemAttributes : MonoBehaviour
 public class ItemToggle : MonoBehaviour
 {
     public bool toggleState, playSound, disabled;
-    /// <summary>True from a flip until the end of the next frame.</summary>
-    public bool toggleImpulse;
     public int playerTogglePhotonID;
     PhotonView photonView;
 
     void Awake() => photonView = GetComponent<PhotonView>();
-    void LateUpdate() => toggleImpulse = false;
 
     // What a player flipping the item calls (player = that player's photon view id, -1 for none).
     public void ToggleItem(bool toggle, int player = -1)
@@ -89,7 +83,6 @@ public class ItemToggle : MonoBehaviour
     {
         toggleState = toggle;
         playerTogglePhotonID = player;
-        toggleImpulse = true;
     }
 }
 
@@ -98,12 +91,9 @@ public class ItemBattery : MonoBehaviour
     public float batteryLife = 100f, batteryDrainRate = 1f;
     public bool autoDrain, batteryActive;
     public int batteryBars = 6;
-    public int batteryLifeInt => Mathf.CeilToInt(batteryLife / (100f / Mathf.Max(1, batteryBars)) - 0.001f);
 
     public void BatteryToggle(bool on) => batteryActive = on;
     public void Drain(float amount) => batteryLife = Mathf.Clamp(batteryLife - amount, 0f, 100f);
-    public void RemoveFullBar(int bars) => Drain(100f / Mathf.Max(1, batteryBars) * bars);
-    public void SetBatteryLife(float life) => batteryLife = Mathf.Clamp(life, 0f, 100f);
 
     void Update()
     {
@@ -130,7 +120,6 @@ public class PhysGrabObject : MonoBehaviour
     void OnEnable() { if (!all.Contains(this)) all.Add(this); }
     void OnDisable() => all.Remove(this);
 
-    public bool ZeroGravity => overrideZeroGravityTimer > 0f;
     public void OverrideZeroGravity(float time = 0.1f) { overrideZeroGravityTimer = time; Apply(); }
     public void OverrideDrag(float value, float time = 0.1f) { overrideDrag = value; overrideDragTimer = time; Apply(); }
     public void OverrideAngularDrag(float value, float time = 0.1f) { overrideAngularDrag = value; overrideAngularDragTimer = time; Apply(); }
@@ -155,7 +144,6 @@ public class PhysGrabObject : MonoBehaviour
 
 public class ItemLight : MonoBehaviour
 {
-    public Light itemLight;
     public List<MeshRenderer> meshRenderers = new List<MeshRenderer>();
 }
 

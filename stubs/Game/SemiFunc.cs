@@ -7,12 +7,9 @@ using UnityEngine;
 public static class SemiFunc
 {
     static float cursorUnlockedUntil = -1f;
-    /// <summary>Stub-only: the cursor is unlocked (CursorUnlock was called within its time).</summary>
-    public static bool CursorUnlocked => Time.time < cursorUnlockedUntil;
     internal static void ResetStandIn() => cursorUnlockedUntil = -1f;
 
     public static bool IsMultiplayer() => StandInGame.Multiplayer;
-    public static bool IsMasterClient() => IsMultiplayer() && PhotonNetwork.IsMasterClient;
     public static bool IsMasterClientOrSingleplayer() => !IsMultiplayer() || PhotonNetwork.IsMasterClient;
 
     // True when the RPC came from the master client.

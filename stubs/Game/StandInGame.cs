@@ -3,7 +3,6 @@
 // and SpawnItem add more.
 using System;
 using System.Collections.Generic;
-using BepInEx.Bootstrap;
 using Photon.Pun;
 using TMPro;
 using UnityEngine;
@@ -17,7 +16,6 @@ public static class StandInGame
     public static bool Multiplayer;
     public const int LayerDefault = 0, LayerPlayer = 17, LayerEnemy = 18, LayerPhysGrabObject = 16;   // as core's LayerMask names them
     public const string OrbPath = "Items/Item Orb Zero Gravity", GunPath = "Items/Item Gun Tranq", GrenadePath = "Items/Item Grenade Explosive";
-    public static GameObject Floor { get; private set; }
     static Mesh cube, sphere, cylinder;
     static readonly Dictionary<string, GameObject> enemyPrefabs = new Dictionary<string, GameObject>();
 
@@ -30,7 +28,6 @@ public static class StandInGame
         SemiFunc.ResetStandIn();
         PhysGrabObject.all.Clear();
         BepInEx.Logging.Logger.History.Clear();
-        Chainloader.PluginInfos.Clear();
         enemyPrefabs.Clear();
         cube = Primitive(PrimitiveType.Cube);
         sphere = Primitive(PrimitiveType.Sphere);
@@ -134,7 +131,7 @@ public static class StandInGame
         GameObject mesh = Part("Item Orb Mesh", root.transform, Vector3.zero, Vector3.one * 0.2f, sphere, Lit("Orb", new Color(0.5f, 0.3f, 1f)));
         light.meshRenderers.Add(mesh.GetComponent<MeshRenderer>());
         Part("sphere effect", root.transform, Vector3.zero, Vector3.one * 0.26f, sphere, Lit("Orb Effect", new Color(0.7f, 0.6f, 1f, 0.3f)));
-        light.itemLight = Add<Light>(Node("Item Light", root.transform, Vector3.zero), l => { l.range = 1f; l.intensity = 0.5f; });
+        Add<Light>(Node("Item Light", root.transform, Vector3.zero), l => { l.range = 1f; l.intensity = 0.5f; });
         GameObject col = Node("collider", root.transform, Vector3.zero);
         col.transform.localScale = Vector3.one * 0.2f;
         Box(col, Vector3.zero, Vector3.one);
@@ -212,15 +209,14 @@ public static class StandInGame
 
     static void BuildLevel()
     {
-        Floor = new GameObject("Level Floor") { layer = LayerDefault };
-        Box(Floor, new Vector3(0f, -0.5f, 0f), new Vector3(80f, 1f, 80f));
+        var floor = new GameObject("Level Floor") { layer = LayerDefault };
+        Box(floor, new Vector3(0f, -0.5f, 0f), new Vector3(80f, 1f, 80f));
 
         new GameObject("Game Director").AddComponent<GameDirector>();
         new GameObject("Enemy Director").AddComponent<EnemyDirector>();
         Add<AudioManager>(new GameObject("Audio Manager"), a =>
         {
             a.SoundMasterGroup = new AudioMixerGroup { name = "Sound Master" };
-            a.MusicMasterGroup = new AudioMixerGroup { name = "Music Master" };
         });
 
         PlayerAvatar me = SpawnPlayer(Vector3.zero, 1, true);
@@ -272,14 +268,14 @@ public static class StandInGame
         PlayerAvatar avatar = root.AddComponent<PlayerAvatar>();
         avatar.isLocal = local;
         avatar.photonView = pv;
-        avatar.playerName = local ? "Local Player" : "Player " + pv.ViewID;
         Box(root, new Vector3(0f, 0.75f, 0f), new Vector3(0.5f, 1.5f, 0.5f));
         avatar.localCameraTransform = Node("Eye", root.transform, new Vector3(0f, 1.3f, 0f)).transform;
         avatar.physGrabber = Add<PhysGrabber>(root, g => g.playerAvatar = avatar);
         avatar.playerHealth = Add<PlayerHealth>(root, h => h.playerAvatar = avatar);
 
         GameObject vis = Node("Player Visuals", root.transform, Vector3.zero);
-        avatar.playerAvatarVisuals = Add<PlayerAvatarVisuals>(vis, v => { v.playerAvatar = avatar; v.animator = vis.AddComponent<Animator>(); });
+        avatar.playerAvatarVisuals = vis.AddComponent<PlayerAvatarVisuals>();
+        vis.AddComponent<Animator>();
         Material shell = Lit("Player Body", new Color(0.9f, 0.5f, 0.2f));
         Transform bodyT = Node("ANIM BODY", vis.transform, new Vector3(0f, 0.6f, 0f)).transform;
         Part("Mesh", bodyT, new Vector3(0f, 0.25f, 0f), new Vector3(0.45f, 0.5f, 0.3f), cube, shell);
@@ -334,7 +330,7 @@ public static class StandInGame
 
         GameObject body = Node("Rigidbody", root.transform, Vector3.zero);
         Rigidbody rb = Add<Rigidbody>(body, r => { r.useGravity = false; r.mass = 20f; });
-        e.Rigidbody = Add<EnemyRigidbody>(body, r => { r.rb = rb; r.enemy = e; });
+        e.Rigidbody = Add<EnemyRigidbody>(body, r => r.rb = rb);
         Box(body, new Vector3(0f, 0.85f, 0f), new Vector3(0.6f, 1.7f, 0.4f));
 
         GameObject vis = Node("Visual", root.transform, Vector3.zero);

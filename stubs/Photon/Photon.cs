@@ -15,14 +15,11 @@ namespace ExitGames.Client.Photon
     {
         public byte Code;
         public object CustomData;
-        public int Sender;
     }
 
     public struct SendOptions
     {
-        public bool Reliability;
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
+        public static readonly SendOptions SendReliable = new SendOptions();
     }
 }
 
@@ -32,7 +29,6 @@ namespace Photon.Realtime
 
     public class RaiseEventOptions
     {
-        public static readonly RaiseEventOptions Default = new RaiseEventOptions();
         public ReceiverGroup Receivers;
         public int[] TargetActors;
     }
@@ -40,10 +36,8 @@ namespace Photon.Realtime
     public class Player
     {
         public int ActorNumber;
-        public string NickName;
-        public bool IsLocal;
         public bool IsMasterClient { get; set; }
-        public Player(int actorNumber, bool isLocal, bool isMaster) { ActorNumber = actorNumber; IsLocal = isLocal; IsMasterClient = isMaster; NickName = "Player " + actorNumber; }
+        public Player(int actorNumber, bool isMaster) { ActorNumber = actorNumber; IsMasterClient = isMaster; }
     }
 
     public class LoadBalancingClient
@@ -55,7 +49,7 @@ namespace Photon.Realtime
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered, AllViaServer, AllBufferedViaServer }
+    public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class PunRPC : Attribute { }
@@ -63,19 +57,14 @@ namespace Photon.Pun
     public struct PhotonMessageInfo
     {
         public readonly Player Sender;
-        public readonly PhotonView photonView;
-        public readonly double SentServerTime;
-        public PhotonMessageInfo(Player player, double sentTime, PhotonView view) { Sender = player; SentServerTime = sentTime; photonView = view; }
-        public double timestamp => SentServerTime;
+        public PhotonMessageInfo(Player player) { Sender = player; }
     }
 
     public static class PhotonNetwork
     {
         public static readonly LoadBalancingClient NetworkingClient = new LoadBalancingClient();
         public static bool IsConnected { get; set; }
-        public static bool InRoom => IsConnected;
-        public static Player LocalPlayer { get; private set; } = new Player(1, true, true);
-        public static Player MasterClient => LocalPlayer.IsMasterClient ? LocalPlayer : null;
+        public static Player LocalPlayer { get; private set; } = new Player(1, true);
         public static bool IsMasterClient => IsConnected && LocalPlayer.IsMasterClient;
         /// <summary>Stub-only: added to Time.timeAsDouble to give the server clock.</summary>
         public static double TimeOffset;
@@ -86,19 +75,18 @@ namespace Photon.Pun
 
         /// <summary>Stub-only: joins a room of one on loopback (this client master unless asked otherwise).</summary>
         public static void ConnectLoopback(bool asMaster = true) { IsConnected = true; LocalPlayer.IsMasterClient = asMaster; }
-        public static void Disconnect() => IsConnected = false;
 
         /// <summary>Stub-only: back to a fresh, disconnected client; EventReceived subscribers stay.</summary>
         public static void ResetStandIn()
         {
-            IsConnected = false; TimeOffset = 0d; LocalPlayer = new Player(1, true, true);
+            IsConnected = false; TimeOffset = 0d; LocalPlayer = new Player(1, true);
             EventLog.Clear(); RpcLog.Clear(); PhotonView.views.Clear(); PhotonView.nextId = 1000;
         }
 
         public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
         {
             if (!IsConnected) return false;
-            var data = new EventData { Code = eventCode, CustomData = Wire(eventContent), Sender = LocalPlayer.ActorNumber };
+            var data = new EventData { Code = eventCode, CustomData = Wire(eventContent) };
             EventLog.Add(data);
             ReceiverGroup to = raiseEventOptions?.Receivers ?? ReceiverGroup.Others;
             int[] actors = raiseEventOptions?.TargetActors;
@@ -121,8 +109,6 @@ namespace Photon.Pun
         internal static readonly Dictionary<int, PhotonView> views = new Dictionary<int, PhotonView>();
         internal static int nextId = 1000;
         [SerializeField] int viewID;
-        public bool IsMine => true;
-        public Player Owner => PhotonNetwork.LocalPlayer;
 
         // Unique among live views: a copy of a prefab gets the next free id when it wakes.
         public int ViewID
@@ -134,8 +120,6 @@ namespace Photon.Pun
         void Awake() { if (viewID == 0 || (views.TryGetValue(viewID, out var v) && v != this && v != null)) { while (views.ContainsKey(nextId)) nextId++; viewID = nextId++; } views[viewID] = this; }
         void OnDestroy() { if (views.TryGetValue(viewID, out var v) && v == this) views.Remove(viewID); }
 
-        public static PhotonView Find(int viewID) => views.TryGetValue(viewID, out var v) && v != null ? v : null;
-
         // Only this client exists, so it receives the call unless the target leaves it out.
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
@@ -143,7 +127,7 @@ namespace Photon.Pun
             if (target == RpcTarget.Others || target == RpcTarget.OthersBuffered) return;
             if (target == RpcTarget.MasterClient && !PhotonNetwork.LocalPlayer.IsMasterClient && PhotonNetwork.IsConnected) return;
             object[] args = (object[])PhotonNetwork.Wire(parameters ?? Array.Empty<object>());
-            var info = new PhotonMessageInfo(PhotonNetwork.LocalPlayer, PhotonNetwork.Time, this);
+            var info = new PhotonMessageInfo(PhotonNetwork.LocalPlayer);
             int calls = 0;
             foreach (MonoBehaviour mb in GetComponents<MonoBehaviour>())
             {

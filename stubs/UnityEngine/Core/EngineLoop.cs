@@ -208,14 +208,10 @@ public static class Time
     public static float time => (float)timeAsDouble;
     public static double timeAsDouble => s_InFixed ? s_Fixed : s_Time;
     public static float unscaledTime => (float)s_Unscaled;
-    public static float fixedTime => (float)s_Fixed;
     public static float fixedDeltaTime { get; set; } = 0.02f;
     public static float maximumDeltaTime { get; set; } = 0.3333333f;
     public static float timeScale { get; set; } = 1f;
     public static int frameCount { get; private set; }
-    // Simulated: advances with the stepped frames (unscaled), so runs are repeatable.
-    public static float realtimeSinceStartup => (float)s_Unscaled;
-    public static double realtimeSinceStartupAsDouble => s_Unscaled;
 
     internal static void BeginFrame(float dt) { frameCount++; s_UDelta = dt; s_Delta = dt * timeScale; s_Time += s_Delta; s_Unscaled += dt; }
     internal static void BeginFixed() { s_InFixed = true; s_Fixed += fixedDeltaTime; }

@@ -7,7 +7,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine;
 
-public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane }
 
 public sealed class GameObject : Object
 {
@@ -16,9 +16,7 @@ public sealed class GameObject : Object
     public int layer { get; set; }
     public string tag { get; set; } = "Untagged";
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name) : this(name, typeof(Transform), true) { }
-    public GameObject(string name, params Type[] components) : this(name) { foreach (var t in components) AddComponent(t); }
     internal GameObject(string name, Type transformType, bool sceneRoot)
     {
         m_Name = name ?? "";
@@ -31,7 +29,6 @@ public sealed class GameObject : Object
     public Transform transform { get { Check(); return (Transform)m_Components[0]; } }
     internal Transform T => (Transform)m_Components[0];
     Transform Tr => T;
-    public GameObject gameObject => this;
     void Check() { if (m_Destroyed) throw new MissingReferenceException("The object of type 'GameObject' has been destroyed but you are still trying to access it."); }
 
     internal GameObject Root { get { var t = T; while (t.m_Parent != null) t = t.m_Parent; return t.m_GameObject; } }
@@ -63,7 +60,7 @@ public sealed class GameObject : Object
         if (type.IsDefined(typeof(DisallowMultipleComponent), true) && m_Components.Any(c => c.GetType() == type))
         { Debug.LogWarning("Can't add component '" + type.Name + "' to " + m_Name + " because such a component is already added to the game object!"); return null; }
         foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
-            foreach (var need in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
+            foreach (var need in new[] { rc.m_Type0 })
                 if (need != null && !need.IsAbstract && GetComponent(need) == null) AddComponent(need);
         var comp = Component.Create(type, this);
         m_Components.Add(comp);
@@ -93,7 +90,6 @@ public sealed class GameObject : Object
 
     public T GetComponent<T>() { foreach (var c in m_Components) if (c is T t && !c.m_Destroyed) return t; return default; }
     public Component GetComponent(Type type) { foreach (var c in m_Components) if (type.IsInstanceOfType(c) && !c.m_Destroyed) return c; return null; }
-    public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
     public T[] GetComponents<T>() => m_Components.Where(c => !c.m_Destroyed).OfType<T>().ToArray();
 
     // Depth first from this object; without includeInactive only objects active in the hierarchy count.
@@ -111,7 +107,6 @@ public sealed class GameObject : Object
     }
     public T GetComponentInChildren<T>(bool includeInactive = false) { var l = new List<Component>(); Walk(includeInactive, l); return l.OfType<T>().FirstOrDefault(); }
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) { var l = new List<Component>(); Walk(includeInactive, l); return l.OfType<T>().ToArray(); }
-    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
     public T[] GetComponentsInParent<T>(bool includeInactive = false)
     {
         var r = new List<T>();
@@ -159,8 +154,6 @@ public class Component : Object
 
     public GameObject gameObject { get { if (m_Destroyed) throw new MissingReferenceException("The object of type '" + GetType().Name + "' has been destroyed but you are still trying to access it."); return m_GameObject; } }
     public Transform transform => gameObject.transform;
-    public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-    public bool CompareTag(string t) => gameObject.tag == t;
     internal virtual bool WantsEnable => true;
 
     // Hooks for engine (non-script) components, called at the same points as Awake/OnEnable/OnDisable/OnDestroy, and each frame.
@@ -171,14 +164,10 @@ public class Component : Object
     internal virtual void EngineTick(float dt) { }
 
     public T GetComponent<T>() => gameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => gameObject.GetComponent(type);
-    public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
     public T[] GetComponents<T>() => gameObject.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
-    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInChildren(includeInactive, results);
     public T GetComponentInParent<T>(bool includeInactive = false) => gameObject.GetComponentInParent<T>(includeInactive);
-    public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
 }
 
 public class Behaviour : Component
@@ -197,5 +186,4 @@ public class Behaviour : Component
             else if (!value && m_EnabledCalled) EngineLoop.Disable(this);
         }
     }
-    public bool isActiveAndEnabled => !m_Destroyed && m_Enabled && m_GameObject.activeInHierarchy;
 }

@@ -1,51 +1,41 @@
-// Stand-in for Unity's Input and KeyCode (Unity can't be had here): the host or a test sets keys, mouse and text for the next frame.
+// Stand-in for Unity's Input and KeyCode (Unity can't be had here): the host or a test sets keys (mouse buttons too) and text for the next frame.
 using System.Collections.Generic;
 
 namespace UnityEngine;
 
 public static class Input
 {
-    static readonly HashSet<KeyCode> s_Held = new(), s_Down = new HashSet<KeyCode>(), s_Up = new HashSet<KeyCode>(), s_TapRelease = new HashSet<KeyCode>();
+    static readonly HashSet<KeyCode> s_Held = new(), s_Down = new HashSet<KeyCode>(), s_TapRelease = new HashSet<KeyCode>();
     static readonly List<KeyValuePair<KeyCode, int>> s_Queue = new();   // 0 press, 1 release, 2 tap
-    static Vector3 s_Mouse;
-    static Vector2 s_Scroll, s_NextScroll;
     static string s_String = "", s_NextString = "";
 
     // Stub-only setters, applied when the next frame starts.
     public static void Press(KeyCode key) => s_Queue.Add(new KeyValuePair<KeyCode, int>(key, 0));
     public static void Release(KeyCode key) => s_Queue.Add(new KeyValuePair<KeyCode, int>(key, 1));
     public static void Tap(KeyCode key) => s_Queue.Add(new KeyValuePair<KeyCode, int>(key, 2));
-    public static void SetMousePosition(Vector3 position) => s_Mouse = position;
-    public static void Scroll(Vector2 delta) => s_NextScroll += delta;
     public static void Type(string text) => s_NextString += text;
 
     internal static void BeginFrame()
     {
-        foreach (var k in s_TapRelease) if (s_Held.Remove(k)) s_Up.Add(k);
+        foreach (var k in s_TapRelease) s_Held.Remove(k);
         s_TapRelease.Clear();
         foreach (var e in s_Queue)
         {
-            if (e.Value == 1) { if (s_Held.Remove(e.Key)) s_Up.Add(e.Key); continue; }
+            if (e.Value == 1) { s_Held.Remove(e.Key); continue; }
             if (s_Held.Add(e.Key)) s_Down.Add(e.Key);
             if (e.Value == 2) s_TapRelease.Add(e.Key);
         }
         s_Queue.Clear();
-        s_Scroll = s_NextScroll; s_NextScroll = Vector2.zero;
         s_String = s_NextString; s_NextString = "";
     }
-    internal static void EndFrame() { s_Down.Clear(); s_Up.Clear(); s_Scroll = Vector2.zero; s_String = ""; }
-    internal static void Reset() { EndFrame(); s_Held.Clear(); s_TapRelease.Clear(); s_Queue.Clear(); s_NextScroll = Vector2.zero; s_NextString = ""; s_Mouse = Vector3.zero; }
+    internal static void EndFrame() { s_Down.Clear(); s_String = ""; }
+    internal static void Reset() { EndFrame(); s_Held.Clear(); s_TapRelease.Clear(); s_Queue.Clear(); s_NextString = ""; }
 
     public static bool GetKey(KeyCode key) => s_Held.Contains(key);
     public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
-    public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
-    public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
     public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-    public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-    public static bool anyKey => s_Held.Count > 0;
-    public static bool anyKeyDown => s_Down.Count > 0;
-    public static Vector3 mousePosition => s_Mouse;
-    public static Vector2 mouseScrollDelta => s_Scroll;
+    public static Vector3 mousePosition => Vector3.zero;
+    public static Vector2 mouseScrollDelta => Vector2.zero;
     public static string inputString => s_String;
 
 }

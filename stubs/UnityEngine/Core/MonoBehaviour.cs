@@ -26,49 +26,30 @@ public class MonoBehaviour : Behaviour
         return c;
     }
     public void StopCoroutine(Coroutine routine) { if (routine != null && routine.m_Owner == this) routine.Stop(); }
-    public void StopCoroutine(IEnumerator routine) { foreach (var c in EngineLoop.s_Coroutines.ToArray()) if (c.m_Owner == this && c.m_Root == routine) c.Stop(); }
-    public void StopAllCoroutines() { foreach (var c in EngineLoop.s_Coroutines.ToArray()) if (c.m_Owner == this) c.Stop(); }
-
-    public static void print(object message) => Debug.Log(message);
 }
 
 public class YieldInstruction { }
-public sealed class WaitForSeconds : YieldInstruction { internal readonly float m_Seconds; public WaitForSeconds(float seconds) => m_Seconds = seconds; }
 public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-// Yielded as a nested IEnumerator: MoveNext answers keepWaiting, so it is polled once a frame.
-public abstract class CustomYieldInstruction : IEnumerator
-{
-    public abstract bool keepWaiting { get; }
-    public object Current => null;
-    public bool MoveNext() => keepWaiting;
-    public virtual void Reset() { }
-}
 
 // A derived operation either calls Complete() when done or overrides IsDoneNow.
 public class AsyncOperation : YieldInstruction
 {
     bool m_Done;
-    Action<AsyncOperation> m_Completed;
     internal virtual bool IsDoneNow => m_Done;
-    internal virtual float ProgressNow => isDone ? 1f : 0f;
     public bool isDone => IsDoneNow;
-    public float progress => ProgressNow;
-    public event Action<AsyncOperation> completed { add { if (isDone) value?.Invoke(this); else m_Completed += value; } remove => m_Completed -= value; }
-    internal void Complete() { if (m_Done) return; m_Done = true; var c = m_Completed; m_Completed = null; c?.Invoke(this); }
+    internal void Complete() => m_Done = true;
 }
 
 public sealed class Coroutine : YieldInstruction
 {
     internal readonly MonoBehaviour m_Owner;
-    internal readonly IEnumerator m_Root;
     readonly Stack<IEnumerator> m_Stack = new();
     object m_Wait;
     int m_Frame;
     double m_Until;
     internal bool m_Done, m_EndOfFrame;
 
-    internal Coroutine(MonoBehaviour owner, IEnumerator root) { m_Owner = owner; m_Root = root; m_Stack.Push(root); }
+    internal Coroutine(MonoBehaviour owner, IEnumerator root) { m_Owner = owner; m_Stack.Push(root); }
     internal void Stop() { m_Done = true; m_Stack.Clear(); m_Wait = null; }
 
     internal bool Ready => Time.frameCount >= m_Frame && Time.timeAsDouble + 1e-6 >= m_Until
@@ -92,7 +73,6 @@ public sealed class Coroutine : YieldInstruction
             {
                 case IEnumerator e: m_Stack.Push(e); continue;
                 case Coroutine _: case AsyncOperation _: m_Wait = y; return;
-                case WaitForSeconds w: m_Until = Time.timeAsDouble + w.m_Seconds; return;
                 case WaitForEndOfFrame _: m_EndOfFrame = true; m_Frame = EngineLoop.InFrame ? Time.frameCount : Time.frameCount + 1; return;
                 default: return;
             }

@@ -6,8 +6,8 @@ using System.Linq;
 namespace UnityEngine;
 
 [Flags]
-public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-public enum LogType { Error, Assert, Warning, Log, Exception }
+public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32 }
+public enum LogType { Error, Warning = 2, Log, Exception }
 
 public class UnityException : SystemException { public UnityException(string m) : base(m) { } }
 public class MissingReferenceException : SystemException { public MissingReferenceException(string m) : base(m) { } }
@@ -30,26 +30,20 @@ public class Object
         get => this is Component c && !ReferenceEquals(c.m_GameObject, null) ? c.m_GameObject.m_Name : m_Name;
         set { if (this is Component c && !ReferenceEquals(c.m_GameObject, null)) c.m_GameObject.m_Name = value; else m_Name = value; }
     }
-    public int GetInstanceID() => m_InstanceID;
 
     internal static bool Dead(Object o) => ReferenceEquals(o, null) || o.m_Destroyed;
     public static bool operator ==(Object a, Object b) { bool x = Dead(a), y = Dead(b); return x || y ? x && y : ReferenceEquals(a, b); }
     public static bool operator !=(Object a, Object b) => !(a == b);
-    public static implicit operator bool(Object o) => !Dead(o);
     public override bool Equals(object o) => (o is null || o is Object) && this == (Object)o;
     public override int GetHashCode() => m_InstanceID;
     public override string ToString() => Dead(this) ? "null" : name + " (" + GetType().FullName + ")";
 
     public static Object Instantiate(Object original) => Cloner.Instantiate(original, null, false, null, null);
     public static Object Instantiate(Object original, Transform parent) => Cloner.Instantiate(original, parent, false, null, null);
-    public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Instantiate(original, parent, instantiateInWorldSpace, null, null);
     public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Instantiate(original, null, false, position, rotation);
-    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Instantiate(original, parent, false, position, rotation);
     public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent);
-    public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Instantiate((Object)original, parent, worldPositionStays);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Instantiate((Object)original, position, rotation, parent);
 
     // Destroy happens at the end of the frame (or of the first frame t seconds on); the object stays != null until then.
     public static void Destroy(Object obj, float t = 0f)
@@ -83,10 +77,7 @@ public class Object
         }
         return r;
     }
-    public static T FindObjectOfType<T>() where T : Object => (T)Find(typeof(T), false, false).FirstOrDefault();
-    public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)Find(typeof(T), includeInactive, false).FirstOrDefault();
     public static T[] FindObjectsOfType<T>() where T : Object => Find(typeof(T), false, false).Cast<T>().ToArray();
-    public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Find(typeof(T), includeInactive, false).Cast<T>().ToArray();
 }
 
 public class ScriptableObject : Object
@@ -112,7 +103,6 @@ public static class Resources
         s_Assets[Key(path)] = asset;
     }
     internal static void Clear() => s_Assets.Clear();
-    public static Object Load(string path) => Load(path, typeof(Object));
     public static Object Load(string path, Type type)
     {
         if (!s_Assets.TryGetValue(Key(path), out var o) || Object.Dead(o)) return null;
@@ -125,13 +115,8 @@ public static class Resources
 
 public static class Debug
 {
-    public static void Log(object message) => Write(LogType.Log, message);
-    public static void Log(object message, Object context) => Write(LogType.Log, message);
     public static void LogWarning(object message) => Write(LogType.Warning, message);
-    public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
     public static void LogError(object message) => Write(LogType.Error, message);
-    public static void LogError(object message, Object context) => Write(LogType.Error, message);
-    public static void LogException(Exception e) => LogException(e, null);
     public static void LogException(Exception e, Object context) => Write(LogType.Exception, e.GetType().Name + ": " + e.Message, e.StackTrace);
 
     // Printed as BepInEx shows Unity's log, and raised on Application.logMessageReceived.
@@ -149,7 +134,6 @@ public static class Application
     public delegate void LogCallback(string condition, string stackTrace, LogType type);
     public static event LogCallback logMessageReceived;
     internal static void Raise(string c, string s, LogType t) => logMessageReceived?.Invoke(c, s, t);
-    public static bool isPlaying => true;
 }
 
 public static class Screen
@@ -162,17 +146,10 @@ public static class Screen
 [AttributeUsage(AttributeTargets.Class)]
 public sealed class DefaultExecutionOrder : Attribute { public DefaultExecutionOrder(int order) => this.order = order; public int order { get; } }
 [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-[AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
 [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 public sealed class RequireComponent : Attribute
 {
-    public Type m_Type0, m_Type1, m_Type2;
+    public Type m_Type0;
     public RequireComponent(Type t) => m_Type0 = t;
-    public RequireComponent(Type t, Type t2) : this(t) => m_Type1 = t2;
-    public RequireComponent(Type t, Type t2, Type t3) : this(t, t2) => m_Type2 = t3;
 }
-[AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public abstract class PropertyAttribute : Attribute { }
-public class HeaderAttribute : PropertyAttribute { public readonly string header; public HeaderAttribute(string header) => this.header = header; }
-public class TooltipAttribute : PropertyAttribute { public readonly string tooltip; public TooltipAttribute(string tooltip) => this.tooltip = tooltip; }
-public sealed class RangeAttribute : PropertyAttribute { public readonly float min, max; public RangeAttribute(float min, float max) { this.min = min; this.max = max; } }

@@ -1,5 +1,5 @@
 // Stand-in for Unity's built-in primitive meshes (Unity can't be had here): sphere (r 0.5), capsule and cylinder (r 0.5, height 2),
-// cube (1 m), plane (10 m, XZ) and quad (1 m, XY facing -Z), with normals and UVs, clockwise front faces as Unity.
+// cube (1 m) and plane (10 m, XZ), with normals and UVs, clockwise front faces as Unity.
 using System;
 using System.Collections.Generic;
 
@@ -7,7 +7,7 @@ namespace UnityEngine;
 
 internal static class Primitives
 {
-    static readonly Mesh[] s_Meshes = new Mesh[6];
+    static readonly Mesh[] s_Meshes = new Mesh[5];
     static Material s_Default;
     internal static Material DefaultMaterial => s_Default != null ? s_Default : s_Default = new Material(Shader.Find("Standard")) { name = "Default-Material" };
     internal static Mesh Get(PrimitiveType type) { int i = (int)type; return s_Meshes[i] != null ? s_Meshes[i] : s_Meshes[i] = Build(type); }
@@ -97,7 +97,6 @@ internal static class Primitives
                 }
                 break;
             case PrimitiveType.Plane: b.Grid(new Vector3(-5, 0, -5), new Vector3(10, 0, 0), new Vector3(0, 0, 10), 10, Vector3.up); break;
-            default: b.Grid(new Vector3(-0.5f, -0.5f, 0), Vector3.right, Vector3.up, 1, Vector3.back); break;
         }
         var mesh = new Mesh { name = type.ToString(), hideFlags = HideFlags.DontUnloadUnusedAsset };
         mesh.vertices = b.v.ToArray();

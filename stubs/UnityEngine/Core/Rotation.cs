@@ -32,8 +32,6 @@ public struct Quaternion
     public static float Angle(Quaternion a, Quaternion b) { float d = Math.Min(Math.Abs(Dot(a, b)), 1f); return d > 1f - kEpsilon ? 0f : (float)Math.Acos(d) * 2f * Mathf.Rad2Deg; }
     public static Quaternion Inverse(Quaternion q) { float n = Dot(q, q); return n > 0 ? new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n) : q; }
     public static Quaternion Normalize(Quaternion q) { float m = (float)Math.Sqrt(Dot(q, q)); return m < Mathf.Epsilon ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m); }
-    public void Normalize() => this = Normalize(this);
-    public Quaternion normalized => Normalize(this);
 
     public static Quaternion AngleAxis(float angle, Vector3 axis)
     {
@@ -46,29 +44,6 @@ public struct Quaternion
     // Unity's Euler order: rotate about Z, then X, then Y (extrinsic), i.e. q = y * x * z.
     public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
     public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
-
-    public Vector3 eulerAngles
-    {
-        get
-        {
-            var q = Normalize(this);
-            float m12 = 2 * (q.y * q.z - q.w * q.x), sx = -m12, ex, ey, ez;
-            if (Math.Abs(sx) < 0.999999f)
-            {
-                ex = (float)Math.Asin(sx);
-                ey = (float)Math.Atan2(2 * (q.x * q.z + q.w * q.y), 1 - 2 * (q.x * q.x + q.y * q.y));
-                ez = (float)Math.Atan2(2 * (q.x * q.y + q.w * q.z), 1 - 2 * (q.x * q.x + q.z * q.z));
-            }
-            else
-            {
-                ex = (float)(Math.Sign(sx) * Math.PI / 2); ez = 0;
-                ey = (float)Math.Atan2(-2 * (q.x * q.z - q.w * q.y), 1 - 2 * (q.y * q.y + q.z * q.z));
-            }
-            return new Vector3(Positive(ex * Mathf.Rad2Deg), Positive(ey * Mathf.Rad2Deg), Positive(ez * Mathf.Rad2Deg));
-        }
-        set => this = Euler(value);
-    }
-    static float Positive(float a) { const float flip = -0.0001f * Mathf.Rad2Deg; return a < flip ? a + 360f : a > 360f + flip ? a - 360f : a; }
 
     public static Quaternion FromToRotation(Vector3 from, Vector3 to)
     {
@@ -119,11 +94,6 @@ public struct Quaternion
         else { double th = Math.Acos(Math.Min(d, 1f)), s = Math.Sin(th); ka = (float)(Math.Sin((1 - t) * th) / s); kb = (float)(Math.Sin(t * th) / s); }
         return Normalize(new Quaternion(a.x * ka + b.x * kb, a.y * ka + b.y * kb, a.z * ka + b.z * kb, a.w * ka + b.w * kb));
     }
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-    {
-        float s = Dot(a, b) < 0 ? -1 : 1; t = Mathf.Clamp01(t);
-        return Normalize(new Quaternion(a.x + (s * b.x - a.x) * t, a.y + (s * b.y - a.y) * t, a.z + (s * b.z - a.z) * t, a.w + (s * b.w - a.w) * t));
-    }
 
     public override bool Equals(object o) => o is Quaternion q && x.Equals(q.x) && y.Equals(q.y) && z.Equals(q.z) && w.Equals(q.w);
     public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
@@ -161,7 +131,6 @@ public struct Matrix4x4
     }
 
     public static Matrix4x4 zero => new Matrix4x4();
-    public static Matrix4x4 identity => new Matrix4x4 { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
 
     public Vector4 GetColumn(int c) => new Vector4(this[0, c], this[1, c], this[2, c], this[3, c]);
     public void SetColumn(int c, Vector4 v) { this[0, c] = v.x; this[1, c] = v.y; this[2, c] = v.z; this[3, c] = v.w; }
@@ -174,18 +143,7 @@ public struct Matrix4x4
                 m[r, c] = a[r, 0] * b[0, c] + a[r, 1] * b[1, c] + a[r, 2] * b[2, c] + a[r, 3] * b[3, c];
         return m;
     }
-    public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new Vector4(
-        m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w, m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
-        m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w, m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
-    public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.GetColumn(0) == b.GetColumn(0) && a.GetColumn(1) == b.GetColumn(1) && a.GetColumn(2) == b.GetColumn(2) && a.GetColumn(3) == b.GetColumn(3);
-    public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !(a == b);
 
-    public Vector3 MultiplyPoint(Vector3 p)
-    {
-        var v = MultiplyPoint3x4(p);
-        float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-        return w == 0 ? v : v / w;
-    }
     public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
     public Vector3 MultiplyVector(Vector3 v) => new Vector3(m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
 
@@ -218,7 +176,6 @@ public struct Matrix4x4
     }
     public Matrix4x4 inverse { get { Invert(this, out var i); return i; } }
     public float determinant => (float)Invert(this, out _);
-    public static Matrix4x4 Inverse(Matrix4x4 m) => m.inverse;
 
     public Quaternion rotation => Quaternion.LookRotation(GetColumn(2), GetColumn(1));
 

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace UnityEngine;
 
-public enum Space { World, Self }
+public enum Space { Self = 1 }
 
 public class Transform : Component, IEnumerable
 {
@@ -20,7 +20,6 @@ public class Transform : Component, IEnumerable
     public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
     public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = Quaternion.Normalize(value); }
     public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
-    public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => m_LocalRotation = Quaternion.Euler(value); }
     public Vector3 position
     {
         get => m_Parent == null ? m_LocalPosition : m_Parent.TransformPoint(m_LocalPosition);
@@ -31,7 +30,6 @@ public class Transform : Component, IEnumerable
         get => m_Parent == null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation;
         set => m_LocalRotation = Quaternion.Normalize(m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value);
     }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
     public Vector3 lossyScale
     {
         get
@@ -54,30 +52,15 @@ public class Transform : Component, IEnumerable
     static Vector3 Div(Vector3 v, Vector3 s) => new Vector3(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z);
     public Vector3 TransformPoint(Vector3 p) { for (var t = this; t != null; t = t.m_Parent) p = t.m_LocalRotation * Vector3.Scale(p, t.m_LocalScale) + t.m_LocalPosition; return p; }
     public Vector3 InverseTransformPoint(Vector3 p) { if (m_Parent != null) p = m_Parent.InverseTransformPoint(p); return Div(Quaternion.Inverse(m_LocalRotation) * (p - m_LocalPosition), m_LocalScale); }
-    public Vector3 TransformVector(Vector3 v) { for (var t = this; t != null; t = t.m_Parent) v = t.m_LocalRotation * Vector3.Scale(v, t.m_LocalScale); return v; }
-    public Vector3 InverseTransformVector(Vector3 v) { if (m_Parent != null) v = m_Parent.InverseTransformVector(v); return Div(Quaternion.Inverse(m_LocalRotation) * v, m_LocalScale); }
     public Vector3 TransformDirection(Vector3 d) => rotation * d;
     public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
-    public void SetPositionAndRotation(Vector3 p, Quaternion q) { rotation = q; position = p; }
-    public void Translate(Vector3 t, Space relativeTo = Space.Self) => position += relativeTo == Space.World ? t : TransformDirection(t);
     public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
     {
         var q = Quaternion.Euler(eulers);
         if (relativeTo == Space.Self) localRotation = m_LocalRotation * q; else rotation = q * rotation;
     }
     public void Rotate(float x, float y, float z, Space relativeTo = Space.Self) => Rotate(new Vector3(x, y, z), relativeTo);
-    public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self) => rotation = Quaternion.AngleAxis(angle, relativeTo == Space.Self ? TransformDirection(axis) : axis) * rotation;
-    public void RotateAround(Vector3 point, Vector3 axis, float angle)
-    {
-        var q = Quaternion.AngleAxis(angle, axis);
-        position = point + q * (position - point);
-        rotation = q * rotation;
-    }
-    public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-    public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-    public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-    public void LookAt(Vector3 worldPosition, Vector3 worldUp) { var d = worldPosition - position; if (d != Vector3.zero) rotation = Quaternion.LookRotation(d, worldUp); }
 
     public Transform parent { get => m_Parent; set => SetParent(value, true); }
     public Transform root { get { var t = this; while (t.m_Parent != null) t = t.m_Parent; return t; } }
@@ -85,12 +68,10 @@ public class Transform : Component, IEnumerable
     public Transform GetChild(int i) => i >= 0 && i < m_Children.Count ? m_Children[i] : throw new UnityException("Transform child out of bounds");
     public bool IsChildOf(Transform p) { if (p == null) return false; for (var t = this; t != null; t = t.m_Parent) if (t == p) return true; return false; }
     public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
-    public void DetachChildren() { foreach (var c in m_Children.ToArray()) c.SetParent(null, true); }
 
     List<Transform> Siblings => m_Parent != null ? m_Parent.m_Children : Transform.s_Roots;
     public int GetSiblingIndex() => System.Math.Max(0, Siblings.IndexOf(this));
     public void SetSiblingIndex(int i) { var l = Siblings; if (!l.Remove(this)) return; l.Insert(Mathf.Clamp(i, 0, l.Count), this); }
-    public void SetAsFirstSibling() => SetSiblingIndex(0);
     public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
     // Direct children by name; "a/b" walks a path of children.
@@ -106,7 +87,6 @@ public class Transform : Component, IEnumerable
         return cur;
     }
 
-    public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform p, bool worldPositionStays)
     {
         if (ReferenceEquals(p, m_Parent)) return;

@@ -7,44 +7,31 @@ namespace UnityEngine;
 
 public static class Mathf
 {
-    public const float PI = (float)Math.PI, Infinity = float.PositiveInfinity, NegativeInfinity = float.NegativeInfinity;
+    public const float PI = (float)Math.PI;
     public const float Deg2Rad = PI * 2f / 360f, Rad2Deg = 1f / Deg2Rad;
     public static readonly float Epsilon = float.Epsilon;
     public static float Sin(float f) => (float)Math.Sin(f);
     public static float Cos(float f) => (float)Math.Cos(f);
-    public static float Tan(float f) => (float)Math.Tan(f);
-    public static float Acos(float f) => (float)Math.Acos(f);
-    public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Pow(float f, float p) => (float)Math.Pow(f, p);
-    public static float Exp(float p) => (float)Math.Exp(p);
-    public static float Log(float f) => (float)Math.Log(f);
     public static float Log(float f, float b) => (float)Math.Log(f, b);
     public static float Abs(float f) => Math.Abs(f);
-    public static int Abs(int v) => Math.Abs(v);
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
-    public static float Min(params float[] v) { if (v.Length == 0) return 0; float m = v[0]; foreach (var f in v) if (f < m) m = f; return m; }
-    public static float Max(params float[] v) { if (v.Length == 0) return 0; float m = v[0]; foreach (var f in v) if (f > m) m = f; return m; }
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
     public static float Floor(float f) => (float)Math.Floor(f);
     public static float Ceil(float f) => (float)Math.Ceiling(f);
-    public static float Round(float f) => (float)Math.Round(f);
     public static int FloorToInt(float f) => (int)Math.Floor(f);
-    public static int CeilToInt(float f) => (int)Math.Ceiling(f);
     public static int RoundToInt(float f) => (int)Math.Round(f);
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
     public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-    public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
     public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return to * t + from * (1f - t); }
     public static float MoveTowards(float cur, float target, float maxDelta) => Math.Abs(target - cur) <= maxDelta ? target : cur + Sign(target - cur) * maxDelta;
     public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-    public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Math.Abs(t - length); }
     public static float DeltaAngle(float cur, float target) { float d = Repeat(target - cur, 360f); if (d > 180f) d -= 360f; return d; }
     public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
 }
@@ -62,11 +49,7 @@ public struct Bounds
     public void SetMinMax(Vector3 lo, Vector3 hi) { m_Extents = (hi - lo) * 0.5f; m_Center = lo + m_Extents; }
     public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
     public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-    public void Expand(float a) => m_Extents += new Vector3(a, a, a) * 0.5f;
-    public bool Contains(Vector3 p) { Vector3 lo = min, hi = max; return p.x >= lo.x && p.y >= lo.y && p.z >= lo.z && p.x <= hi.x && p.y <= hi.y && p.z <= hi.z; }
     public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
-    public static bool operator ==(Bounds a, Bounds b) => a.m_Center == b.m_Center && a.m_Extents == b.m_Extents;
-    public static bool operator !=(Bounds a, Bounds b) => !(a == b);
     public override bool Equals(object o) => o is Bounds q && m_Center.Equals(q.m_Center) && m_Extents.Equals(q.m_Extents);
     public override int GetHashCode() => m_Center.GetHashCode() ^ (m_Extents.GetHashCode() << 2);
     public override string ToString() => $"Center: {m_Center}, Extents: {m_Extents}";
@@ -82,18 +65,12 @@ public struct Rect
     public float y { get => m_YMin; set => m_YMin = value; }
     public float width { get => m_Width; set => m_Width = value; }
     public float height { get => m_Height; set => m_Height = value; }
-    public Vector2 position => new Vector2(m_XMin, m_YMin);
-    public Vector2 size => new Vector2(m_Width, m_Height);
-    public Vector2 center => new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f);
     public Vector2 min => new Vector2(xMin, yMin);
-    public Vector2 max => new Vector2(xMax, yMax);
     public float xMin => m_XMin;
     public float yMin => m_YMin;
     public float xMax => m_Width + m_XMin;
     public float yMax => m_Height + m_YMin;
     public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-    public static bool operator ==(Rect a, Rect b) => a.Equals(b);
-    public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
     public override bool Equals(object o) => o is Rect q && m_XMin.Equals(q.m_XMin) && m_YMin.Equals(q.m_YMin) && m_Width.Equals(q.m_Width) && m_Height.Equals(q.m_Height);
     public override int GetHashCode() => x.GetHashCode() ^ (width.GetHashCode() << 2) ^ (y.GetHashCode() >> 2) ^ (height.GetHashCode() >> 1);
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
@@ -105,28 +82,12 @@ public struct Color
     public float r, g, b, a;
     public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
-    public static Color red => new Color(1, 0, 0);
-    public static Color green => new Color(0, 1, 0);
-    public static Color blue => new Color(0, 0, 1);
     public static Color white => new Color(1, 1, 1);
     public static Color black => new Color(0, 0, 0);
-    public static Color yellow => new Color(1, 0.921568632f, 0.0156862754f);
-    public static Color cyan => new Color(0, 1, 1);
-    public static Color magenta => new Color(1, 0, 1);
-    public static Color gray => new Color(0.5f, 0.5f, 0.5f);
-    public static Color grey => gray;
     public static Color clear => new Color(0, 0, 0, 0);
     public float maxColorComponent => Math.Max(Math.Max(r, g), b);
-    public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-    public static Color operator -(Color x, Color y) => new Color(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
-    public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
     public static Color operator *(Color x, float f) => new Color(x.r * f, x.g * f, x.b * f, x.a * f);
-    public static Color operator *(float f, Color x) => x * f;
-    public static Color operator /(Color x, float f) => new Color(x.r / f, x.g / f, x.b / f, x.a / f);
-    public static bool operator ==(Color x, Color y) => (Vector4)x == (Vector4)y;
-    public static bool operator !=(Color x, Color y) => !(x == y);
     public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
-    public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
     public static Color Lerp(Color x, Color y, float t) => LerpUnclamped(x, y, Mathf.Clamp01(t));
     public static Color LerpUnclamped(Color x, Color y, float t) => new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
     public static Color HSVToRGB(float H, float S, float V) => HSVToRGB(H, S, V, true);
@@ -145,9 +106,6 @@ public struct Color32
 {
     public byte r, g, b, a;
     public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-    public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-    public static implicit operator Color32(Color c) => new Color32(B(c.r), B(c.g), B(c.b), B(c.a));
-    static byte B(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
     public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
 }
 
@@ -159,8 +117,6 @@ public static class Random
     public static float value => (float)s_R.Next(0, 16777217) / 16777216f;
     public static float Range(float min, float max) => min + (max - min) * value;
     public static int Range(int min, int max) => min == max ? min : min < max ? s_R.Next(min, max) : max + 1 + s_R.Next(0, min - max);
-    public static Vector3 insideUnitSphere { get { Vector3 v; do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
-    public static Vector3 onUnitSphere { get { Vector3 v; do v = insideUnitSphere; while (v.sqrMagnitude < 1e-4f); return v.normalized; } }
 }
 
 [Serializable]
@@ -178,9 +134,6 @@ public class AnimationCurve
     List<Keyframe> m_Keys = new();
     public AnimationCurve(params Keyframe[] keys) { if (keys != null) m_Keys.AddRange(keys); Sort(); }
     void Sort() => m_Keys.Sort((p, q) => p.time.CompareTo(q.time));
-    public Keyframe[] keys { get => m_Keys.ToArray(); set { m_Keys = new List<Keyframe>(value ?? new Keyframe[0]); Sort(); } }
-    public int length => m_Keys.Count;
-    public Keyframe this[int i] => m_Keys[i];
     public float Evaluate(float t)
     {
         int n = m_Keys.Count;
@@ -194,25 +147,14 @@ public class AnimationCurve
         float s = (t - k0.time) / dt, s2 = s * s, s3 = s2 * s;
         return (2 * s3 - 3 * s2 + 1) * k0.value + (s3 - 2 * s2 + s) * dt * k0.outTangent + (-2 * s3 + 3 * s2) * k1.value + (s3 - s2) * dt * k1.inTangent;
     }
-    public static AnimationCurve Linear(float t0, float v0, float t1, float v1)
-    {
-        if (t0 == t1) return new AnimationCurve(new Keyframe(t0, v0));
-        float k = (v1 - v0) / (t1 - t0);
-        return new AnimationCurve(new Keyframe(t0, v0, 0, k), new Keyframe(t1, v1, k, 0));
-    }
     public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) => t0 == t1 ? new AnimationCurve(new Keyframe(t0, v0)) : new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1));
 }
 
 [Serializable]
 public struct LayerMask
 {
-    int m_Mask;
     static readonly string[] names = new string[32];
     static LayerMask() { names[0] = "Default"; names[1] = "TransparentFX"; names[2] = "Ignore Raycast"; names[4] = "Water"; names[5] = "UI"; names[16] = "PhysGrabObject"; names[17] = "Player"; names[18] = "Enemy"; }
-    public int value { get => m_Mask; set => m_Mask = value; }
-    public static implicit operator int(LayerMask m) => m.m_Mask;
-    public static implicit operator LayerMask(int v) => new LayerMask { m_Mask = v };
-    public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
     public static int NameToLayer(string name) => string.IsNullOrEmpty(name) ? -1 : Array.IndexOf(names, name);
     public static int GetMask(params string[] layers)
     {

@@ -8,7 +8,6 @@ namespace UnityEngine.Networking
     public class DownloadHandler : IDisposable
     {
         public byte[] data { get; internal set; }
-        public string text => data != null ? System.Text.Encoding.UTF8.GetString(data) : null;
         public string error { get; internal set; }
         public bool isDone { get; internal set; }
         internal virtual string Receive(byte[] bytes) { data = bytes; return null; }
@@ -69,7 +68,7 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, DataProcessingError = 4 }
         public const string kHttpVerbGET = "GET";
 
         public string url, method;
@@ -79,7 +78,6 @@ namespace UnityEngine.Networking
         public string error { get; private set; }
         public bool isDone { get; private set; }
         public long responseCode { get; private set; }
-        public float downloadProgress => isDone ? 1f : 0f;
         UnityWebRequestAsyncOperation op;
         bool disposed;
 
@@ -87,8 +85,6 @@ namespace UnityEngine.Networking
         {
             this.url = url; this.method = method; this.downloadHandler = downloadHandler;
         }
-
-        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandler());
 
         // "file:///tmp/x", "file:////tmp/x" and "file:///C:/x" all name local paths.
         internal static string LocalPath(string uri)
@@ -125,8 +121,6 @@ namespace UnityEngine.Networking
             result = r; error = err; responseCode = code; isDone = true;
             op.Complete();
         }
-
-        public void Abort() { if (!isDone) Finish(Result.ConnectionError, "Request aborted", 0); }
 
         public void Dispose()
         {

@@ -5,15 +5,15 @@ using System;
 namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, Donut = 17, Rectangle = 18 }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemScalingMode { Local = 1, Shape }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4 }
     public enum ParticleSystemCollisionType { Planes, World }
     public enum ParticleSystemCollisionQuality { High, Medium, Low }
-    public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
-    public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
+    public enum ParticleSystemStopAction { None, Disable, Destroy }
+    public enum ParticleSystemRenderMode { Billboard, Stretch, Mesh = 4 }
+    public enum ParticleSystemRenderSpace { View, World }
+    public enum ParticleSystemCurveMode { Constant, Curve, TwoConstants = 3 }
 
     public class ParticleSystemRenderer : Renderer
     {
@@ -30,27 +30,18 @@ namespace UnityEngine
         {
             ParticleSystemCurveMode m_Mode;
             float m_Multiplier, m_Min, m_Max;
-            AnimationCurve m_CurveMin, m_CurveMax;
+            AnimationCurve m_CurveMax;
             public MinMaxCurve(float constant) : this() { m_Max = constant; m_Multiplier = 1f; }
             public MinMaxCurve(float min, float max) : this() { m_Mode = ParticleSystemCurveMode.TwoConstants; m_Min = min; m_Max = max; m_Multiplier = 1f; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { m_Mode = ParticleSystemCurveMode.Curve; m_Multiplier = multiplier; m_CurveMax = curve; }
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this(multiplier, max) { m_Mode = ParticleSystemCurveMode.TwoCurves; m_CurveMin = min; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
-            public ParticleSystemCurveMode mode { get => m_Mode; set => m_Mode = value; }
-            public float constant { get => m_Max; set => m_Max = value; }
-            public float constantMin { get => m_Min; set => m_Min = value; }
             public float constantMax { get => m_Max; set => m_Max = value; }
-            public float curveMultiplier { get => m_Multiplier; set => m_Multiplier = value; }
-            public AnimationCurve curve { get => m_CurveMax; set => m_CurveMax = value; }
-            public float Evaluate(float time) => Evaluate(time, 1f);
             public float Evaluate(float time, float lerpFactor)
             {
                 switch (m_Mode)
                 {
                     case ParticleSystemCurveMode.TwoConstants: return Mathf.Lerp(m_Min, m_Max, lerpFactor);
                     case ParticleSystemCurveMode.Curve: return m_CurveMax != null ? m_CurveMax.Evaluate(time) * m_Multiplier : 0f;
-                    case ParticleSystemCurveMode.TwoCurves:
-                        return Mathf.Lerp(m_CurveMin != null ? m_CurveMin.Evaluate(time) : 0f, m_CurveMax != null ? m_CurveMax.Evaluate(time) : 0f, lerpFactor) * m_Multiplier;
                     default: return m_Max;
                 }
             }
@@ -70,7 +61,7 @@ namespace UnityEngine
         // ---- settings (main) ----
         internal float m_Duration = 5f;
         internal bool m_Loop = true, m_PlayOnAwake = true, m_Size3D, m_Rot3D;
-        internal MinMaxCurve m_Lifetime = 5f, m_Speed = 5f, m_Size = 1f, m_SizeX = 1f, m_SizeY = 1f, m_SizeZ = 1f, m_Rot, m_RotX, m_RotY, m_RotZ, m_Gravity;
+        internal MinMaxCurve m_Lifetime = 5f, m_Speed = 5f, m_Size = 1f, m_SizeX = 1f, m_SizeY = 1f, m_SizeZ = 1f, m_RotX, m_RotY, m_RotZ, m_Gravity;
         internal ParticleSystemSimulationSpace m_Space;
         internal ParticleSystemScalingMode m_Scaling = ParticleSystemScalingMode.Local;
         internal ParticleSystemStopAction m_StopAction;
@@ -85,7 +76,7 @@ namespace UnityEngine
         internal ParticleSystemCollisionType m_CollisionType;
         internal ParticleSystemCollisionQuality m_CollisionQuality;
         // ---- state ----
-        bool m_Playing, m_Paused, m_Emitting;
+        bool m_Playing, m_Emitting;
         float m_Time, m_Clock, m_RateCarry;
         float[] m_Deaths = new float[0];   // death time (on m_Clock) of each live particle
         int m_Count;
@@ -100,45 +91,29 @@ namespace UnityEngine
         public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(this);
         public NoiseModule noise => new NoiseModule(this);
 
-        public bool isPlaying => m_Playing && !m_Paused;
-        public bool isPaused => m_Paused;
-        public bool isStopped => !m_Playing && !m_Paused;
-        public bool isEmitting => m_Emitting && !m_Paused;
-        public int particleCount => m_Count;
-        public float time { get => m_Time; set => m_Time = Mathf.Clamp(value, 0f, m_Duration); }
+        public bool isPlaying => m_Playing;
 
         ParticleSystem[] Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
-
-        public bool IsAlive(bool withChildren = true)
-        {
-            foreach (ParticleSystem s in Systems(withChildren)) if (s.m_Playing || s.m_Count > 0) return true;
-            return false;
-        }
 
         public void Play(bool withChildren = true)
         {
             foreach (ParticleSystem s in Systems(withChildren))
             {
-                if (s.m_Paused) { s.m_Paused = false; continue; }
                 if (s.m_Playing && s.m_Emitting) continue;
                 s.m_Playing = s.m_Emitting = true;
                 s.m_Time = 0f; s.m_RateCarry = 0f;
             }
         }
 
-        public void Pause(bool withChildren = true) { foreach (ParticleSystem s in Systems(withChildren)) if (s.m_Playing) s.m_Paused = true; }
-
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {
             foreach (ParticleSystem s in Systems(withChildren))
             {
-                s.m_Playing = s.m_Emitting = s.m_Paused = false;
+                s.m_Playing = s.m_Emitting = false;
                 s.m_Time = 0f;
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) s.m_Count = 0;
             }
         }
-
-        public void Clear(bool withChildren = true) { foreach (ParticleSystem s in Systems(withChildren)) s.m_Count = 0; }
 
         public void Emit(int count)
         {
@@ -148,12 +123,12 @@ namespace UnityEngine
         }
 
         // Like Unity, a system with playOnAwake starts afresh whenever its object wakes or is enabled.
-        internal override void EngineOnEnable() { if (m_PlayOnAwake) { m_Playing = m_Paused = false; m_Count = 0; Play(false); } }
+        internal override void EngineOnEnable() { if (m_PlayOnAwake) { m_Playing = false; m_Count = 0; Play(false); } }
         internal override void EngineOnDisable() => Stop(false, ParticleSystemStopBehavior.StopEmittingAndClear);
 
         internal override void EngineTick(float dt)
         {
-            if (m_Paused || (!m_Playing && m_Count == 0)) return;
+            if (!m_Playing && m_Count == 0) return;
             m_Clock += dt;
             int live = 0;
             for (int i = 0; i < m_Count; i++) if (m_Deaths[i] > m_Clock) m_Deaths[live++] = m_Deaths[i];
@@ -214,7 +189,6 @@ namespace UnityEngine
             public MinMaxCurve startSizeY { get => s.m_SizeY; set => s.m_SizeY = value; }
             public MinMaxCurve startSizeZ { get => s.m_SizeZ; set => s.m_SizeZ = value; }
             public bool startRotation3D { get => s.m_Rot3D; set => s.m_Rot3D = value; }
-            public MinMaxCurve startRotation { get => s.m_Rot; set => s.m_Rot = value; }
             public MinMaxCurve startRotationX { get => s.m_RotX; set => s.m_RotX = value; }
             public MinMaxCurve startRotationY { get => s.m_RotY; set => s.m_RotY = value; }
             public MinMaxCurve startRotationZ { get => s.m_RotZ; set => s.m_RotZ = value; }
@@ -231,7 +205,6 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem s) { this.s = s; }
             public bool enabled { get => s.m_EmissionOn; set => s.m_EmissionOn = value; }
             public MinMaxCurve rateOverTime { get => s.m_Rate; set => s.m_Rate = value; }
-            public int burstCount { get => s.m_Bursts.Length; set => Array.Resize(ref s.m_Bursts, value); }
             public void SetBursts(Burst[] bursts) => s.m_Bursts = (Burst[])(bursts ?? new Burst[0]).Clone();
         }
 

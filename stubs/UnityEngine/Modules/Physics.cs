@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+    public enum ForceMode { Force = 0, Impulse = 1, Acceleration = 5 }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
     public struct RaycastHit
@@ -13,35 +13,22 @@ namespace UnityEngine
         public float distance;
         public Collider collider { get; internal set; }
         public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public class Rigidbody : Component
     {
         public Vector3 linearVelocity, angularVelocity;
-        public bool isKinematic, useGravity = true, detectCollisions = true, freezeRotation;
+        public bool isKinematic, useGravity = true, freezeRotation;
         public float mass = 1f, linearDamping, angularDamping = 0.05f, maxAngularVelocity = 50f;
         Vector3 m_Force, m_Torque;   // accelerations gathered for the next step
-        bool m_Sleeping;
 
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
-        public float drag { get => linearDamping; set => linearDamping = value; }
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
         internal override void EngineOnEnable() => Physics.Add(Physics.bodies, this);
-
-        public void MovePosition(Vector3 p) { position = p; }
-        public void MoveRotation(Quaternion q) { rotation = q; }
-        public void Sleep() { m_Sleeping = true; linearVelocity = angularVelocity = Vector3.zero; }
-        public void WakeUp() => m_Sleeping = false;
-        public bool IsSleeping() => m_Sleeping;
 
         public void AddForce(Vector3 f, ForceMode mode = ForceMode.Force)
         {
             if (isKinematic) return;
-            m_Sleeping = false;
             switch (mode)
             {
                 case ForceMode.Force: m_Force += f / mass; break;
@@ -56,7 +43,6 @@ namespace UnityEngine
         public void AddTorque(Vector3 t, ForceMode mode = ForceMode.Force)
         {
             if (isKinematic) return;
-            m_Sleeping = false;
             switch (mode)
             {
                 case ForceMode.Force: m_Torque += t / mass; break;
@@ -66,16 +52,10 @@ namespace UnityEngine
             }
         }
 
-        public void AddForceAtPosition(Vector3 f, Vector3 at, ForceMode mode = ForceMode.Force)
-        {
-            AddForce(f, mode);
-            AddTorque(Vector3.Cross(at - transform.position, f), mode);
-        }
-
         // Semi-implicit Euler step, then a stop on whatever collider lies under the body's own colliders.
         internal void Step(float dt)
         {
-            if (isKinematic || m_Sleeping) { m_Force = m_Torque = Vector3.zero; return; }
+            if (isKinematic) { m_Force = m_Torque = Vector3.zero; return; }
             Vector3 acc = m_Force + (useGravity ? Physics.gravity : Vector3.zero);
             linearVelocity = (linearVelocity + acc * dt) / (1f + dt * linearDamping);
             angularVelocity = freezeRotation ? Vector3.zero : (angularVelocity + m_Torque * dt) / (1f + dt * angularDamping);
@@ -197,12 +177,11 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh;
-        public bool convex;
         internal override Vector3 BoxCenter => sharedMesh != null ? sharedMesh.bounds.center : Vector3.zero;
         internal override Vector3 BoxSize => sharedMesh != null ? sharedMesh.bounds.size : Vector3.zero;
     }
 
-    public class Joint : Component { public Rigidbody connectedBody; }
+    public class Joint : Component { }
 
     public static class Physics
     {
@@ -251,14 +230,6 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction, null, out hitInfo);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction, null, out _);
-
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Hits(origin, direction, maxDistance, layerMask, queryTriggerInteraction, null).ToArray();
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)

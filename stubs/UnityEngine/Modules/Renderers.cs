@@ -4,22 +4,19 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum LightType { Spot, Directional, Point, Area, Rectangle = 3, Disc }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Spot, Point = 2 }
+    public enum LightShadows { None }
 
     public class Renderer : Component
     {
         bool m_Enabled = true;
         Material[] m_Materials = new Material[0];
-        bool[] m_Own = new bool[0];   // slots holding this renderer's own copy (made by reading material/materials)
+        bool[] m_Own = new bool[0];   // slots holding this renderer's own copy (made by reading material)
         public int sortingOrder;
-        public int sortingLayerID;
-        public string sortingLayerName = "Default";
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public bool receiveShadows = true;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public bool isVisible => m_Enabled && gameObject.activeInHierarchy;
 
         public Material sharedMaterial
         {
@@ -31,23 +28,11 @@ namespace UnityEngine
             }
         }
 
-        public Material[] sharedMaterials
-        {
-            get => (Material[])m_Materials.Clone();
-            set { m_Materials = (Material[])(value ?? new Material[0]).Clone(); m_Own = new bool[m_Materials.Length]; }
-        }
-
         // Reading gives the renderer its own copy of each shared material, once.
         public Material material
         {
             get { Instance(0); return sharedMaterial; }
             set => sharedMaterial = value;
-        }
-
-        public Material[] materials
-        {
-            get { for (int i = 0; i < m_Materials.Length; i++) Instance(i); return sharedMaterials; }
-            set => sharedMaterials = value;
         }
 
         void Instance(int i)
@@ -71,8 +56,6 @@ namespace UnityEngine
                 return Geometry.WorldBounds(t.localToWorldMatrix, m.bounds.center, m.bounds.extents);
             }
         }
-
-        public Bounds localBounds => BoundsMesh != null ? BoundsMesh.bounds : default;
     }
 
     public class MeshRenderer : Renderer
@@ -85,47 +68,31 @@ namespace UnityEngine
         public Transform[] bones = new Transform[0];
         public Transform rootBone;
         public Mesh sharedMesh;
-        public bool updateWhenOffscreen;
         internal override Mesh BoundsMesh => sharedMesh;
         internal override Transform BoundsSpace => rootBone != null ? rootBone : transform;
     }
 
-    public class TrailRenderer : Renderer { public bool emitting = true; }
-    public class LineRenderer : Renderer { public int positionCount; }
+    public class TrailRenderer : Renderer { }
+    public class LineRenderer : Renderer { }
 
     public sealed class MeshFilter : Component
     {
         Mesh m_Mesh;
-        bool m_Own;
-        public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; m_Own = false; } }
-
-        // Like Unity, reading mesh duplicates the shared mesh once so edits stay on this object.
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh != null && !m_Own) { string n = m_Mesh.name; m_Mesh = Object.Instantiate(m_Mesh); m_Mesh.name = n + " Instance"; m_Own = true; }
-                return m_Mesh;
-            }
-            set => sharedMesh = value;
-        }
+        public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
     }
 
     public sealed class Light : Behaviour
     {
         public LightType type = LightType.Point;
         public Color color = Color.white;
-        public float range = 10f, intensity = 1f, spotAngle = 30f, bounceIntensity = 1f;
+        public float range = 10f, intensity = 1f, spotAngle = 30f;
         public LightShadows shadows = LightShadows.None;
-        public int cullingMask = -1;
     }
 
     public sealed class Camera : Behaviour
     {
         static readonly List<Camera> all = new List<Camera>();
-        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f, depth, orthographicSize = 5f;
-        public bool orthographic;
-        public int cullingMask = -1;
+        public float fieldOfView = 60f;
 
         internal override void EngineOnEnable() { if (!all.Contains(this)) all.Add(this); }
         internal override void EngineOnDisable() => all.Remove(this);
@@ -142,33 +109,11 @@ namespace UnityEngine
                 return all.Find(c => Live(c) && c.gameObject.CompareTag("MainCamera"));
             }
         }
-
-        public static Camera[] allCameras { get { all.RemoveAll(c => c == null); return all.FindAll(Live).ToArray(); } }
-
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
-        public float aspect => (float)Screen.width / Mathf.Max(1, Screen.height);
-
-        // Perspective projection onto the screen; z is the distance along the view axis.
-        public Vector3 WorldToScreenPoint(Vector3 p)
-        {
-            Vector3 l = Quaternion.Inverse(transform.rotation) * (p - transform.position);
-            float ty = orthographic ? orthographicSize : Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * l.z;
-            float tx = ty * aspect;
-            return new Vector3((l.x / tx * 0.5f + 0.5f) * pixelWidth, (l.y / ty * 0.5f + 0.5f) * pixelHeight, l.z);
-        }
     }
 
-    public class Animator : Behaviour
-    {
-        public float speed = 1f;
-        public bool applyRootMotion;
-    }
+    public class Animator : Behaviour { }
 
-    public sealed class Animation : Behaviour
-    {
-        public bool playAutomatically = true;
-    }
+    public sealed class Animation : Behaviour { }
 
     static class Geometry
     {

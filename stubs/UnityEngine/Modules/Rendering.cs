@@ -5,15 +5,15 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShaderPropertyType { Color, Float = 2, Range, Texture }
+    public enum ShadowCastingMode { Off, On }
 }
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureFormat { RGBA32 = 4 }
 
     public sealed class Shader : Object
     {
@@ -82,10 +82,6 @@ namespace UnityEngine
         }
 
         public Shader shader { get => m_Shader; set => m_Shader = value; }
-        string MainColor => HasProperty("_BaseColor") ? "_BaseColor" : "_Color";
-        string MainTex => HasProperty("_BaseTexture") ? "_BaseTexture" : HasProperty("_BaseMap") ? "_BaseMap" : "_MainTex";
-        public Color color { get => GetColor(MainColor); set => SetColor(MainColor, value); }
-        public Texture mainTexture { get => GetTexture(MainTex); set => SetTexture(MainTex, value); }
 
         public bool HasProperty(string n) => m_Shader != null && m_Shader.FindPropertyIndex(n) >= 0;
 
@@ -99,13 +95,9 @@ namespace UnityEngine
         public void SetColor(string n, Color c) => m_Colors[Slot(n)] = c;
         public Color GetColor(string n) { int i = m_Names.IndexOf(n); return i < 0 ? default : m_Colors[i]; }
         public void SetFloat(string n, float v) => m_Colors[Slot(n)] = new Color(v, 0f, 0f, 0f);
-        public float GetFloat(string n) { int i = m_Names.IndexOf(n); return i < 0 ? 0f : m_Colors[i].r; }
         public void SetTexture(string n, Texture t) => m_Texs[Slot(n)] = t;
-        public Texture GetTexture(string n) { int i = m_Names.IndexOf(n); return i < 0 ? null : m_Texs[i]; }
 
         public void EnableKeyword(string k) { if (!m_Keywords.Contains(k)) m_Keywords.Add(k); }
-        public void DisableKeyword(string k) => m_Keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => m_Keywords.Contains(k);
     }
 
     public class Texture : Object
@@ -115,7 +107,6 @@ namespace UnityEngine
         public TextureWrapMode wrapMode = TextureWrapMode.Repeat;
         public virtual int width { get => m_Width; set => m_Width = value; }
         public virtual int height { get => m_Height; set => m_Height = value; }
-        public virtual bool isReadable => false;
     }
 
     public class Texture2D : Texture
@@ -125,7 +116,6 @@ namespace UnityEngine
         public TextureFormat format;
         static Texture2D white, black;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear = false)
         {
             if (width <= 0 || height <= 0) throw new ArgumentException("Texture2D: width and height must be positive");
@@ -133,8 +123,6 @@ namespace UnityEngine
             m_Pixels = new Color32[width * height];
             for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = new Color32(205, 205, 205, 255); // Unity's fresh-texture grey
         }
-
-        public override bool isReadable => m_Readable;
 
         public static Texture2D whiteTexture => white != null ? white : (white = Solid("UnityWhite", new Color32(255, 255, 255, 255)));
         public static Texture2D blackTexture => black != null ? black : (black = Solid("UnityBlack", new Color32(0, 0, 0, 255)));
@@ -171,16 +159,6 @@ namespace UnityEngine
             for (int r = 0; r < blockHeight; r++) Array.Copy(colors, r * blockWidth, m_Pixels, (y + r) * m_Width + x, blockWidth);
         }
 
-        int Index(int x, int y) => wrapMode == TextureWrapMode.Repeat
-            ? ((y % m_Height + m_Height) % m_Height) * m_Width + (x % m_Width + m_Width) % m_Width
-            : Mathf.Clamp(y, 0, m_Height - 1) * m_Width + Mathf.Clamp(x, 0, m_Width - 1);
-        public Color GetPixel(int x, int y) { Readable(); return m_Pixels[Index(x, y)]; }
-        public void SetPixel(int x, int y, Color c)
-        {
-            Readable();
-            if (x >= 0 && y >= 0 && x < m_Width && y < m_Height) m_Pixels[y * m_Width + x] = c;
-        }
-
         // Uploads; makeNoLongerReadable drops the CPU copy, after which reads and writes throw.
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
@@ -200,8 +178,6 @@ namespace UnityEngine
         Matrix4x4[] m_Bindposes = new Matrix4x4[0];
         bool m_Readable = true;
 
-        public bool isReadable => m_Readable;
-        public int vertexCount => m_VertexCount;
         public Bounds bounds { get => m_Bounds; set => m_Bounds = value; }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])m_Bindposes.Clone(); set => m_Bindposes = (Matrix4x4[])(value ?? new Matrix4x4[0]).Clone(); }
 
@@ -216,7 +192,6 @@ namespace UnityEngine
         public Vector3[] vertices { get => Get(m_Vertices); set { m_Vertices = Put(value); m_VertexCount = m_Vertices.Length; } }
         public Vector3[] normals { get => Get(m_Normals); set => m_Normals = Put(value); }
         public Vector2[] uv { get => Get(m_Uv); set => m_Uv = Put(value); }
-        public Vector4[] tangents { get => Get(m_Tangents); set => m_Tangents = Put(value); }
         public int[] triangles
         {
             get => Get(m_Triangles);
@@ -233,7 +208,6 @@ namespace UnityEngine
         public void SetNormals(List<Vector3> n) => normals = n.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); }
         public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
-        public void SetTriangles(int[] t, int submesh) => triangles = t;
 
         public void RecalculateBounds()
         {
@@ -242,21 +216,6 @@ namespace UnityEngine
             Vector3 lo = m_Vertices[0], hi = lo;
             foreach (Vector3 v in m_Vertices) { lo = Vector3.Min(lo, v); hi = Vector3.Max(hi, v); }
             m_Bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
-        }
-
-        // Area-weighted vertex normals from the triangles.
-        public void RecalculateNormals()
-        {
-            if (!m_Readable) return;
-            var n = new Vector3[m_VertexCount];
-            for (int i = 0; i + 2 < m_Triangles.Length; i += 3)
-            {
-                int a = m_Triangles[i], b = m_Triangles[i + 1], c = m_Triangles[i + 2];
-                Vector3 f = Vector3.Cross(m_Vertices[b] - m_Vertices[a], m_Vertices[c] - m_Vertices[a]);
-                n[a] += f; n[b] += f; n[c] += f;
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            m_Normals = n;
         }
 
         // Per-vertex tangents from positions, normals and uvs (w is the bitangent sign).

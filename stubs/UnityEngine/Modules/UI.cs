@@ -4,7 +4,7 @@ using UnityEngine.UI;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public sealed class RectTransform : Transform
     {
@@ -106,25 +106,13 @@ namespace UnityEngine
             while (top.parent is RectTransform p) top = p;
             top.Layout();
         }
-
-        public void GetWorldCorners(Vector3[] corners)
-        {
-            Rect r = rect;
-            corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin));
-            corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
-            corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax));
-            corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
-        }
     }
 
     [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode = RenderMode.ScreenSpaceOverlay;
-        public int sortingOrder, sortingLayerID;
-        public bool overrideSorting, pixelPerfect;
-        public Camera worldCamera;
-        public float planeDistance = 100f;
+        public int sortingOrder;
         float m_ScaleFactor = 1f;
 
         public bool isRootCanvas => !(transform.parent != null && transform.parent.GetComponentInParent<Canvas>() != null);
@@ -177,18 +165,17 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public class CanvasScaler : MonoBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
         public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
         [SerializeField] ScaleMode m_UiScaleMode;
         [SerializeField] ScreenMatchMode m_ScreenMatchMode;
         [SerializeField] Vector2 m_ReferenceResolution = new Vector2(800f, 600f);
-        [SerializeField] float m_MatchWidthOrHeight, m_ScaleFactor = 1f, m_ReferencePixelsPerUnit = 100f;
+        [SerializeField] float m_MatchWidthOrHeight, m_ScaleFactor = 1f;
         public ScaleMode uiScaleMode { get => m_UiScaleMode; set => m_UiScaleMode = value; }
         public ScreenMatchMode screenMatchMode { get => m_ScreenMatchMode; set => m_ScreenMatchMode = value; }
         public Vector2 referenceResolution { get => m_ReferenceResolution; set => m_ReferenceResolution = value; }
         public float matchWidthOrHeight { get => m_MatchWidthOrHeight; set => m_MatchWidthOrHeight = value; }
         public float scaleFactor { get => m_ScaleFactor; set => m_ScaleFactor = value; }
-        public float referencePixelsPerUnit { get => m_ReferencePixelsPerUnit; set => m_ReferencePixelsPerUnit = value; }
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -196,18 +183,12 @@ namespace UnityEngine.UI
     {
         [SerializeField] Color m_Color = Color.white;
         [SerializeField] bool m_RaycastTarget = true;
-        [SerializeField] Material m_Material;
         public virtual Color color { get => m_Color; set => m_Color = value; }
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
-        public virtual Material material { get => m_Material; set => m_Material = value; }
         public RectTransform rectTransform => transform as RectTransform;
-        public Canvas canvas => GetComponentInParent<Canvas>();
     }
 
-    public abstract class MaskableGraphic : Graphic { public bool maskable = true; }
+    public abstract class MaskableGraphic : Graphic { }
 
-    public class Image : MaskableGraphic
-    {
-        public float fillAmount = 1f;
-    }
+    public class Image : MaskableGraphic { }
 }
