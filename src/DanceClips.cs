@@ -562,7 +562,7 @@ namespace DistractionGrenade
             {
                 FindFont();
                 if (font != null)
-                    foreach (TMP_Text t in GetComponentsInChildren<TMP_Text>(true)) t.font = font;
+                    foreach (TMP_Text t in panel.GetComponentsInChildren<TMP_Text>(true)) t.font = font;
             }
             panel.SetActive(true);
             Refilter();
@@ -583,7 +583,7 @@ namespace DistractionGrenade
         private void Update()
         {
             if (target == null) return;
-            if (!panel.activeSelf) { Hide(); return; }
+            if (panel == null || !panel.activeSelf) { Hide(); return; }
             PlayerAvatar mine = PlayerAvatar.instance;
             // Walking more than 5 units from the target closes the menu.
             if (mine != null && Vector3.Distance(mine.transform.position, target.transform.position) > 5f) { Hide(); return; }

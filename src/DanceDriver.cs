@@ -81,6 +81,7 @@ namespace DistractionGrenade
         bool resetChecked;          // one frame's check of whether the reset worked
         bool resetAllowed = true;   // turned off if the reset proves to misplace
         Bounds restBounds;          // body extents as the animator left it
+        Vector3 restCentre;         // their centre in the root's space, so it moves with the body
 
         bool silent;                // drive bones only: no music
         bool ended;
@@ -192,6 +193,7 @@ namespace DistractionGrenade
             // renderer, the bounds stay a 0.5 m box at the root.
             scale = Mathf.Clamp(bounds.size.y, 0.3f, 6f);
             restBounds = bounds;
+            restCentre = root.InverseTransformPoint(bounds.center);
 
             EnemyOverrides.Override ovr = EnemyOverrides.For(enemy);
             foreach (Transform t in root.GetComponentsInChildren<Transform>(true))
@@ -1264,7 +1266,7 @@ namespace DistractionGrenade
 
         Vector3 TumbleAbout(Vector3 rootPos, Quaternion tumble)
         {
-            Vector3 centre = restBounds.center;
+            Vector3 centre = root.TransformPoint(restCentre);
             return centre + tumble * (rootPos - centre);
         }
 

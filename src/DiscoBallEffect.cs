@@ -22,6 +22,7 @@ public class DiscoBallEffect : MonoBehaviour
     private Transform ball;
     private Light glow;
     private bool popped;
+    private Material material;
 
     public static void Spawn(Vector3 position, float duration)
     {
@@ -41,7 +42,7 @@ public class DiscoBallEffect : MonoBehaviour
         var meshFilter = go.AddComponent<MeshFilter>();
         meshFilter.sharedMesh = GrenadeLook.BallMesh;
         var meshRenderer = go.AddComponent<MeshRenderer>();
-        var mat = new Material(GrenadeLook.BallMaterial != null ? GrenadeLook.BallMaterial : new Material(Shader.Find("Standard")));
+        var mat = material = GrenadeLook.BallMaterial != null ? new Material(GrenadeLook.BallMaterial) : new Material(Shader.Find("Standard"));
         meshRenderer.sharedMaterial = mat;
         if (mat.HasProperty("_EmissionColor"))
         {
@@ -86,5 +87,10 @@ public class DiscoBallEffect : MonoBehaviour
             DistractionGrenadeItem.PopConfetti(transform.position);
             Destroy(gameObject);
         }
+    }
+
+    private void OnDestroy()
+    {
+        if (material != null) Destroy(material);
     }
 }

@@ -250,7 +250,8 @@ namespace DistractionGrenade
             // Every client begins loading the dance as soon as the ball turns on, ahead of the
             // music starting.
             if (state && variant != null) DanceLibrary.Prefetch(variant.DanceId);
-            if (!state) StopMusic();
+            // Off, or a restarted clock: MusicUpdate starts the music again from the new start.
+            StopMusic();
         }
 
         // ---- hovering (host only) --------------------------------------------

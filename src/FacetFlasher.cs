@@ -81,6 +81,7 @@ public class FacetFlasher : MonoBehaviour
     {
         var f = host.GetComponent<FacetFlasher>();
         if (f == null) f = host.AddComponent<FacetFlasher>();
+        if (f.ownMap && f.map != null) Destroy(f.map);
         f.map = texture;
         f.ownMap = false;
         // The region spans Columns*cellW by Rows*cellH texels from (x0, y0), e.g. 40x24 for 4x4

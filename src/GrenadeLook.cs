@@ -153,11 +153,17 @@ internal static class GrenadeLook
             UnityEngine.Object.DestroyImmediate(child.gameObject);
         }
 
-        // An existing "Fuse" child is removed first, so a second run does not leave two.
+        // Existing "Fuse", "Cap" and "Neck" children are removed first, so a second run does not
+        // leave two.
         Transform oldFuse = grenade.transform.Find("Fuse");
         if (oldFuse != null)
         {
             UnityEngine.Object.DestroyImmediate(oldFuse.gameObject);
+        }
+        foreach (string part in new[] { "Cap", "Neck" })
+        {
+            Transform old = grenade.transform.Find(part);
+            if (old != null) UnityEngine.Object.DestroyImmediate(old.gameObject);
         }
 
         GameObject fuse = new GameObject("Fuse");

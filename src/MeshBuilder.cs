@@ -32,9 +32,10 @@ namespace DistractionGrenade
         public void Tri(int a, int b, int c)
         {
             Vector3 g = Vector3.Cross(pos[b] - pos[a], pos[c] - pos[a]);
-            // The threshold applies to the squared doubled area, so triangles with a doubled area
-            // under 1e-7 are dropped.
-            if (g.sqrMagnitude < 1e-14f)
+            // The threshold is relative to the squared edge lengths, so a triangle is dropped
+            // for its shape, not its size: a sliver or a point at any scale.
+            float e = (pos[b] - pos[a]).sqrMagnitude + (pos[c] - pos[b]).sqrMagnitude + (pos[a] - pos[c]).sqrMagnitude;
+            if (g.sqrMagnitude <= 1e-12f * e * e)
                 return; // a sliver with no area to wind
             // Cross(b-a, c-a) must point along the summed normals. If the dot is exactly 0, the
             // given order is kept.

@@ -76,5 +76,14 @@ public class DanceChoiceTests
         Key(KeyCode.Escape);
         Assert.False(DanceMenu.IsOpen);
         Assert.Equal(robot + floss - want, v.DanceId);
+
+        // The level changes under the open menu, taking the HUD and the panel on it: the menu closes.
+        EngineLoop.Run(0.5f);
+        Key(Plugin.ScrambleKey.Value);
+        Assert.True(DanceMenu.IsOpen);
+        Object.Destroy(HUDCanvas.instance.gameObject);
+        EngineLoop.Run(0.1f);
+        Assert.False(DanceMenu.IsOpen);
+        Assert.Empty(EngineLoop.Exceptions);
     }
 }

@@ -91,4 +91,22 @@ public class DanceDriverTests
         AssertAims(spine, "wing 1", "wing 1/tip", 0, DanceNet.Now - start);
         AssertAims(spine, "wing 2", "wing 2/tip", 4, DanceNet.Now - start);
     }
+
+    // Job 8, tumble: a dancer who walks on while the clip tilts them is tilted about their own middle, not the spot they started on.
+    [Fact]
+    public void TumbleFollowsADancerWhoMoves()
+    {
+        Start.Plugin();
+        var frames = new float[2 * 24];
+        for (int f = 0; f < 2; f++) { System.Array.Copy(DanceLibrary.Builtin.Frames, 0, frames, f * 24, 21); frames[f * 24 + 21] = 20f; }
+        DanceLibrary.Clips.Add(new DanceClip { Key = "tilt", Name = "Tilt", Loop = 1f, Fps = 30, FrameCount = 2, Channels = 24, Frames = frames });
+        PlayerAvatar me = PlayerAvatar.instance;
+        Transform body = me.transform.Find("Player Visuals/ANIM BODY");
+        DanceNet.Broadcast(10f, new int[0], new[] { me.photonView.ViewID }, DanceLibrary.Count - 1, DanceNet.FlagSoft | DanceNet.FlagSilent);
+        EngineLoop.Run(0.5f);
+        Vector3 posed = body.localPosition;
+        me.transform.position += new Vector3(0f, 0f, 20f);
+        EngineLoop.Run(0.5f);
+        Assert.True(Vector3.Distance(posed, body.localPosition) < 0.01f);
+    }
 }

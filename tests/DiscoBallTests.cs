@@ -71,6 +71,23 @@ public class DiscoBallTests
             Assert.True(kv.Key.localPosition == kv.Value.localPosition && kv.Key.localRotation == kv.Value.localRotation, kv.Key.name);
     }
 
+    // Job 3, music rule: a tap restarts the dance clock, and the music starts again from it.
+    [Fact]
+    public void MusicRestartsWithTheDanceAfterATap()
+    {
+        Start.Plugin();
+        GameObject ball = StandInGame.SpawnItem("Disco Ball", new Vector3(1f, 0.3f, 0f));
+        EngineLoop.Run(0.2f);
+        DanceLibrary.Get(ball.GetComponent<DanceVariant>().DanceId).Music = AudioClip.Create("Song", 44100 * 60, 1, 44100, false);
+        ball.GetComponent<ItemToggle>().ToggleItem(true, 1);
+        EngineLoop.Run(3f);
+        ball.GetComponent<DiscoBallItem>().Kick(0.8f);
+        EngineLoop.Run(1f);
+        AudioSource music = ball.transform.Find("Disco Music").GetComponent<AudioSource>();
+        Assert.Equal("Song", music.clip.name);
+        Assert.InRange(music.time, 0f, 0.5f);
+    }
+
     // Job 3, hover rule: a ceiling within reach caps the hover height below it.
     [Fact]
     public void BallStaysClearOfALowCeiling()

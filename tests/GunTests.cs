@@ -75,4 +75,19 @@ public class GunTests
         Assert.Equal(DistractoModel.Muzzle.z, mesh.bounds.max.z, 4);
         Assert.Equal(hull.localPosition + DistractoModel.Muzzle, gun.gunMuzzle.localPosition);
     }
+
+    // Job 4 look, MeshBuilder: a triangle is dropped for its shape, not its size; millimetre parts keep every face.
+    [Fact]
+    public void MillimetrePartsKeepEveryTriangle()
+    {
+        static uint Tris(float size, bool sphere)
+        {
+            var m = new MeshBuilder();
+            if (sphere) m.Sphere(Vector3.zero, size, 16, 8, new UvRect(0f, 0f, 1f, 1f));
+            else m.RoundedBox(Vector3.zero, Vector3.one * 4f * size, 2f * size, 4, f => new UvRect(0f, 0f, 1f, 1f));
+            return m.ToMesh("Part").GetIndexCount(0) / 3;
+        }
+        foreach (float size in new[] { 1f, 0.001f })
+            Assert.Equal((16u * 8 * 2 - 2 * 16, 6u * 9 * 9 * 2), (Tris(size, true), Tris(size, false)));
+    }
 }

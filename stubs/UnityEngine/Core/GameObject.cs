@@ -33,7 +33,7 @@ public sealed class GameObject : Object
 
     internal GameObject Root { get { var t = T; while (t.m_Parent != null) t = t.m_Parent; return t.m_GameObject; } }
     internal bool IsLive => !m_Destroyed && !Root.m_IsAsset;
-    public bool activeSelf => m_ActiveSelf;
+    public bool activeSelf { get { Check(); return m_ActiveSelf; } }
     public bool activeInHierarchy { get { for (var t = T; t != null; t = t.m_Parent) if (!t.m_GameObject.m_ActiveSelf) return false; return true; } }
     internal bool Running => IsLive && activeInHierarchy;
 

@@ -173,7 +173,7 @@ namespace UnityEngine
         Vector2[] m_Uv = new Vector2[0];
         Vector4[] m_Tangents = new Vector4[0];
         int[] m_Triangles = new int[0];
-        int m_VertexCount;
+        int m_VertexCount, m_IndexCount;
         Bounds m_Bounds;
         Matrix4x4[] m_Bindposes = new Matrix4x4[0];
         bool m_Readable = true;
@@ -201,8 +201,12 @@ namespace UnityEngine
                 foreach (int i in t)
                     if (i < 0 || i >= m_VertexCount) throw new UnityException("Failed setting triangles. Some indices are referencing out of bounds vertices.");
                 m_Triangles = t;
+                m_IndexCount = t.Length;
             }
         }
+
+        // Still answers once the CPU copy is freed, as Unity's does.
+        public uint GetIndexCount(int submesh) => (uint)m_IndexCount;
 
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetNormals(List<Vector3> n) => normals = n.ToArray();
