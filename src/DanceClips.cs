@@ -582,8 +582,9 @@ namespace DistractionGrenade
 
         private void Update()
         {
-            if (target == null) return;
-            if (panel == null || !panel.activeSelf) { Hide(); return; }
+            if (target is null) return;
+            // The item or the panel went (a fuse ran out, the level changed): close.
+            if (target == null || panel == null || !panel.activeSelf) { Hide(); return; }
             PlayerAvatar mine = PlayerAvatar.instance;
             // Walking more than 5 units from the target closes the menu.
             if (mine != null && Vector3.Distance(mine.transform.position, target.transform.position) > 5f) { Hide(); return; }

@@ -77,8 +77,17 @@ public class DanceChoiceTests
         Assert.False(DanceMenu.IsOpen);
         Assert.Equal(robot + floss - want, v.DanceId);
 
-        // The level changes under the open menu, taking the HUD and the panel on it: the menu closes.
+        // The item goes while the menu is open (its fuse runs out): the menu closes.
         EngineLoop.Run(0.5f);
+        Key(Plugin.ScrambleKey.Value);
+        GameObject panel = rows[0].transform.parent.parent.gameObject;
+        Assert.True(panel.activeSelf);
+        Object.Destroy(v.gameObject);
+        EngineLoop.Run(0.1f);
+        Assert.False(panel.activeSelf);
+
+        // The level changes under the open menu, taking the HUD and the panel on it: the menu closes.
+        HeldGrenade();
         Key(Plugin.ScrambleKey.Value);
         Assert.True(DanceMenu.IsOpen);
         Object.Destroy(HUDCanvas.instance.gameObject);
