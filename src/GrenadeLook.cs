@@ -155,12 +155,7 @@ internal static class GrenadeLook
 
         // Existing "Fuse", "Cap" and "Neck" children are removed first, so a second run does not
         // leave two.
-        Transform oldFuse = grenade.transform.Find("Fuse");
-        if (oldFuse != null)
-        {
-            UnityEngine.Object.DestroyImmediate(oldFuse.gameObject);
-        }
-        foreach (string part in new[] { "Cap", "Neck" })
+        foreach (string part in new[] { "Fuse", "Cap", "Neck" })
         {
             Transform old = grenade.transform.Find(part);
             if (old != null) UnityEngine.Object.DestroyImmediate(old.gameObject);
