@@ -117,7 +117,7 @@ internal static class BallItemBuilder
         discoPreset.name = "Disco Purple";
         discoPreset.colorMain = new Color(0.62f, 0.2f, 0.95f);
         discoPreset.colorLight = new Color(0.86f, 0.55f, 1f);
-        discoPreset.colorDark = new Color(Diameter, 0.08f, 0.5f);
+        discoPreset.colorDark = new Color(0.3f, 0.08f, 0.5f);
         item.colorPreset = discoPreset;
 
         if (Plugin.BallPriceMin.Value > 0 && Plugin.BallPriceMax.Value > 0)

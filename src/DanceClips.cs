@@ -367,7 +367,7 @@ namespace DistractionGrenade
             title = Text(panel, "Title", "CHOOSE YOUR DANCE", 30f, Accent, TextAlignmentOptions.Top, top, 36f);
             top -= 38f;
             subtitle = Text(panel, "Subtitle", "", 18f, Faint, TextAlignmentOptions.Top, top, 24f);
-            top -= RowHeight;
+            top -= 34f;
 
             // The query box - a highlighted strip with a caret
             GameObject box = Child(panel, "Search");

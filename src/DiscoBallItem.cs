@@ -285,7 +285,7 @@ namespace DistractionGrenade
             // And never through a ceiling.
             if (Physics.Raycast(pos, Vector3.up, out RaycastHit ceilHit, h + 1f, mask, QueryTriggerInteraction.Ignore))
             {
-                target = Mathf.Min(target, ceilHit.point.y - ScanInterval);
+                target = Mathf.Min(target, ceilHit.point.y - 0.4f);
             }
 
             Vector3 vel = rb.linearVelocity;
@@ -558,7 +558,7 @@ namespace DistractionGrenade
                 glow.intensity = Mathf.MoveTowards(glow.intensity, on ? 1.5f : 0f, 6f * Time.deltaTime);
                 if (glow.intensity > 0.01f)
                 {
-                    glow.color = Color.HSVToRGB(Mathf.Repeat(Time.time * ScanInterval, 1f), 0.6f, 1f);
+                    glow.color = Color.HSVToRGB(Mathf.Repeat(Time.time * 0.4f, 1f), 0.6f, 1f);
                 }
             }
         }

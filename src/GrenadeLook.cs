@@ -341,7 +341,7 @@ internal static class GrenadeLook
             main.playOnAwake = true;
             main.duration = 0.5f;
             main.startLifetime = new ParticleSystem.MinMaxCurve(3f, 5f);
-            main.startSpeed = new ParticleSystem.MinMaxCurve(reach * ConfettiDrag * 0.8f, reach * ConfettiDrag * ConfettiDrag);
+            main.startSpeed = new ParticleSystem.MinMaxCurve(reach * 1.2f, reach * 2.25f);
             // Flat flakes on the cube mesh, about 0.04 wide, 0.0035 thick and 0.03 deep.
             main.startSize3D = true;
             main.startSizeX = new ParticleSystem.MinMaxCurve(0.03f, 0.05f);
@@ -453,7 +453,7 @@ internal static class GrenadeLook
         Light flash = pop.AddComponent<Light>();
         flash.type = LightType.Point;
         flash.color = new Color(1f, 0.9f, 0.7f);
-        flash.range = reach * ConfettiDrag;
+        flash.range = reach * 1.5f;
         flash.intensity = 6f;
         flash.shadows = LightShadows.None;
         // Fades the flash from 6 to 0 over 0.35 s.
