@@ -127,7 +127,7 @@ namespace DistractionGrenade
                     builtin = new DanceClip
                     {
                         Key = "builtin", Name = "Distraction",
-                        Loop = loop, Fps = 30, FrameCount = 55, Channels = 21,
+                        Loop = loop, Fps = 30, FrameCount = DanceData.FrameCount, Channels = DanceData.Channels,
                         Frames = DanceData.Frames,
                         OffsetSeconds = Plugin.ClipOffsetBeats.Value * (loop / 4f),
                     };

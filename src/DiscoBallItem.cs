@@ -449,7 +449,7 @@ namespace DistractionGrenade
             if (enemyIds.Count > 0 || playerIds.Count > 0)
             {
                 // Each ball sends its own dance and start time.
-                DanceNet.Broadcast(elapsed + Window, enemyIds.ToArray(), playerIds.ToArray(), variant.DanceId, 3, startTime);
+                DanceNet.Broadcast(elapsed + Window, enemyIds.ToArray(), playerIds.ToArray(), variant.DanceId, DanceNet.FlagSoft | DanceNet.FlagSilent, startTime);
             }
         }
 

@@ -11,7 +11,7 @@ namespace DistractionGrenade;
 internal static class DistractoModel
 {
     private const int Size = 256;
-    private const int FacetX = 8, FacetY = 130, CellW = 24, CellH = 10;
+    public const int FacetX = 8, FacetY = 130, CellW = 24, CellH = 10;
 
     // The barrel's end in hull space.
     public static readonly Vector3 Muzzle = new Vector3(0f, 0.025f, 0.145f);

@@ -183,7 +183,8 @@ namespace DistractionGrenade
             // into.
             foreach (string nm in new[] { "_EmissionTexture", "_EmissionMap" })
                 if (m.HasProperty(nm)) { m.SetTexture(nm, copy); break; }
-            Facets = FacetFlasher.AttachRegion(gameObject, copy, 8, 130, 24, 10);
+            Facets = FacetFlasher.AttachRegion(gameObject, copy,
+                DistractoModel.FacetX, DistractoModel.FacetY, DistractoModel.CellW, DistractoModel.CellH);
             // These positions are in the hull's own space, which already sits at MeshOffset, so
             // Muzzle is used without it. The beams start 0.052 behind the barrel end.
             Facets.EnableBeams(transform, DistractoModel.Muzzle - Vector3.forward * 0.052f, 0.052f, 8f, 10f, 8);
