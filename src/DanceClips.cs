@@ -348,10 +348,9 @@ namespace DistractionGrenade
 
             panel = new GameObject("Panel");
             panel.transform.SetParent(transform, false);
-            RectTransform pr = panel.AddComponent<RectTransform>();
-            panelRect = pr;
-            pr.sizeDelta = new Vector2(PanelWidth, height);
-            pr.anchoredPosition = Vector2.zero;
+            panelRect = panel.AddComponent<RectTransform>();
+            panelRect.sizeDelta = new Vector2(PanelWidth, height);
+            panelRect.anchoredPosition = Vector2.zero;
             // The inner backdrop is inset 3 px, so this colour shows only as a frame.
             panel.AddComponent<Image>().color = new Color(Border.r, Border.g, Border.b, 0.95f);
             GameObject inner = Child(panel, "Inner");

@@ -1365,11 +1365,10 @@ namespace DistractionGrenade
             fwd.Normalize();
             Vector3 right = Vector3.Cross(up, fwd);
 
-            Quaternion tumble;
             // Clips without channels 21 to 23 carry no tumble or surge, so those values stay zero.
             float pitch = clip.Channels > 22 ? Channel(21) : 0f;
             float roll = clip.Channels > 22 ? Channel(22) : 0f;
-            tumble = Quaternion.AngleAxis(pitch, right) * Quaternion.AngleAxis(roll, fwd);
+            Quaternion tumble = Quaternion.AngleAxis(pitch, right) * Quaternion.AngleAxis(roll, fwd);
             // DeltaAngle folds angles such as 350 down to -10, so only a real tilt beyond 30
             // degrees counts as tumbling.
             bool tumbling = Mathf.Abs(Mathf.DeltaAngle(0f, pitch)) > 30f || Mathf.Abs(Mathf.DeltaAngle(0f, roll)) > 30f;

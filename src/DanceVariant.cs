@@ -18,7 +18,7 @@ public class DanceVariant : MonoBehaviour
     private ItemAttributes attributes;
     private PhysGrabObject grab;
     private float scrambleCooldown;
-    private UnityEngine.Coroutine showing;
+    private Coroutine showing;
 
     private const float RerollSeconds = 1.76f;
 
@@ -49,12 +49,11 @@ public class DanceVariant : MonoBehaviour
         if (gun != null && Plugin.ShootClip != null)
         {
             // Replace the shot sound on both the local and the global field.
-            Sound[] shootSounds = { gun.soundShoot, gun.soundShootGlobal };
-            foreach (Sound soundField in shootSounds)
+            foreach (Sound sound in new[] { gun.soundShoot, gun.soundShootGlobal })
             {
-                if (soundField == null) continue;
-                soundField.Sounds = new[] { Plugin.ShootClip };
-                soundField.PitchRandom = 0.08f;
+                if (sound == null) continue;
+                sound.Sounds = new[] { Plugin.ShootClip };
+                sound.PitchRandom = 0.08f;
             }
         }
         if (DanceId >= 0) return;
@@ -180,19 +179,18 @@ public class DanceVariant : MonoBehaviour
         else if (disco != null) disco.Kick(RerollSeconds);
         else StartCoroutine(GunPanels(RerollSeconds));
         PlayOnce(Plugin.ShuffleClip, 0.6f, 1f);
-        const float duration = RerollSeconds;
         const float minInterval = 0.06f;
         const float maxInterval = 0.35f;
         float t = 0f;
         float next = 0f;
-        while (t < duration)
+        while (t < RerollSeconds)
         {
             if (t >= next && attributes != null && DanceLibrary.Count > 0)
             {
                 string shown = DanceLibrary.Clips[Random.Range(0, DanceLibrary.Count)].Name + " " + Suffix;
                 attributes.itemName = shown;
                 attributes.cachedItemName = shown;
-                float f = t / duration;
+                float f = t / RerollSeconds;
                 next = t + Mathf.Lerp(minInterval, maxInterval, f * f);
             }
             t += Time.deltaTime;

@@ -42,16 +42,16 @@ public class DiscoBallEffect : MonoBehaviour
         var meshFilter = go.AddComponent<MeshFilter>();
         meshFilter.sharedMesh = GrenadeLook.BallMesh;
         var meshRenderer = go.AddComponent<MeshRenderer>();
-        var mat = material = GrenadeLook.BallMaterial != null ? new Material(GrenadeLook.BallMaterial) : new Material(Shader.Find("Standard"));
-        meshRenderer.sharedMaterial = mat;
-        if (mat.HasProperty("_EmissionColor"))
+        material = GrenadeLook.BallMaterial != null ? new Material(GrenadeLook.BallMaterial) : new Material(Shader.Find("Standard"));
+        meshRenderer.sharedMaterial = material;
+        if (material.HasProperty("_EmissionColor"))
         {
-            mat.EnableKeyword("_EMISSION");
-            mat.SetColor("_EmissionColor", Color.white * 1.8f);
+            material.EnableKeyword("_EMISSION");
+            material.SetColor("_EmissionColor", Color.white * 1.8f);
         }
 
         // The facets glitter between flashes and throw beams from the ball.
-        var engine = FacetFlasher.Attach(go, mat);
+        var engine = FacetFlasher.Attach(go, material);
         engine.Flashing = true;
         engine.Interval = 0.10f;
         engine.PerFlash = 6;

@@ -49,9 +49,7 @@ public class DistractoBullet : MonoBehaviour
 
         if (SemiFunc.IsMasterClientOrSingleplayer())
         {
-            Enemy enemy;
-            PlayerAvatar player;
-            FindHit(at, out enemy, out player);
+            FindHit(at, out Enemy enemy, out PlayerAvatar player);
             int index = enemy != null ? SemiFunc.EnemyGetIndex(enemy) : -1;
             if (index >= 0)
                 DanceNet.Broadcast(Plugin.Duration.Value, new[] { index }, new int[0], danceId);

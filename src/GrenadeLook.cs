@@ -668,7 +668,7 @@ internal static class GrenadeLook
         renderer.shadowCastingMode = ShadowCastingMode.On;
     }
 
-    private static System.Collections.Generic.List<Transform> Children(Transform t)
+    private static List<Transform> Children(Transform t)
     {
         List<Transform> result = new List<Transform>();
         foreach (Transform child in t)

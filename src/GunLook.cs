@@ -107,8 +107,7 @@ namespace DistractionGrenade
             if (light != null)
                 light.meshRenderers = new List<MeshRenderer> { gunR };
             // The hull plus this offset is where the barrel ends.
-            Vector3 muzzle = MeshOffset + DistractoModel.Muzzle;
-            itemGun.gunMuzzle.localPosition = muzzle;
+            itemGun.gunMuzzle.localPosition = MeshOffset + DistractoModel.Muzzle;
             // Clears any vanilla tilt so shots leave along the parent's +Z.
             itemGun.gunMuzzle.localRotation = Quaternion.identity;
             // A small nub on the trigger.
