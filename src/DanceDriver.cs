@@ -251,13 +251,13 @@ namespace DistractionGrenade
 
             // Four-legged rigs name their limbs front and back. When no arms
             // are named but some legs are front legs, those become the arms.
-            bool someLimbNamed = false, footsWereFront = false;
+            bool armNamed = false, frontLegs = false;
             // Front legs become arms only when no arm was found by name at all.
             foreach (Bone b0 in bones)
-                if (b0.part == Part.ArmL || b0.part == Part.ArmR) someLimbNamed = true;
+                if (b0.part == Part.ArmL || b0.part == Part.ArmR) armNamed = true;
                 else if (b0.part == Part.LegL || b0.part == Part.LegR)
-                    if (FrontRx.IsMatch(b0.t.name)) footsWereFront = true;
-            if (!someLimbNamed && footsWereFront)
+                    if (FrontRx.IsMatch(b0.t.name)) frontLegs = true;
+            if (!armNamed && frontLegs)
                 foreach (Bone b0 in bones)
                     if (b0.part == Part.LegL || b0.part == Part.LegR)
                         if (FrontRx.IsMatch(b0.t.name))
@@ -345,7 +345,7 @@ namespace DistractionGrenade
                 // The joint paired with the end is the nearest one to the limb's root.
                 Vector3 endP = EndPos(b);
                 Bone nearJoint = null;
-                int neardepth = int.MaxValue;
+                int nearDepth = int.MaxValue;
                 foreach (Bone j in joints)
                 {
                     if (b.endT == j.t || !b.endT.IsChildOf(j.t)) continue;
@@ -354,7 +354,7 @@ namespace DistractionGrenade
                     float tot = seg1 + seg2;
                     if (seg1 < 0.15f * tot || seg2 < 0.15f * tot) continue;   // helper, not elbow
                     int depth = HierarchyDepth(j.t);
-                    if (depth < neardepth) { neardepth = depth; nearJoint = j; }
+                    if (depth < nearDepth) { nearDepth = depth; nearJoint = j; }
                 }
                 b.joint = nearJoint;
 
@@ -725,11 +725,11 @@ namespace DistractionGrenade
 
         // Two-bone analytic IK: aims the limb's end along dir at reach times its
         // length, bending the joint toward pole.
-        static Vector3 TwoBone(Bone root, Vector3 dir, float reach, Vector3 pole, float blend, Vector3 up, Vector3 fwd)
+        static Vector3 TwoBone(Bone limb, Vector3 dir, float reach, Vector3 pole, float blend, Vector3 up, Vector3 fwd)
         {
-            Vector3 a = root.t.position;
-            Vector3 j = root.joint.t.position;
-            Vector3 e = EndPos(root);
+            Vector3 a = limb.t.position;
+            Vector3 j = limb.joint.t.position;
+            Vector3 e = EndPos(limb);
             float upper = Vector3.Distance(j, a);
             float lower = Vector3.Distance(e, j);
             float total = upper + lower;
@@ -739,7 +739,7 @@ namespace DistractionGrenade
             {
                 Vector3 aim = e - a;
                 if (aim.sqrMagnitude > 1e-8f)
-                    root.t.rotation = Quaternion.Slerp(Quaternion.identity, Quaternion.FromToRotation(aim.normalized, dir), blend) * root.t.rotation;
+                    limb.t.rotation = Quaternion.Slerp(Quaternion.identity, Quaternion.FromToRotation(aim.normalized, dir), blend) * limb.t.rotation;
                 return a + dir * total;
             }
             // The span must lie strictly between |upper - lower| and upper + lower, or no triangle
@@ -759,12 +759,12 @@ namespace DistractionGrenade
             float sin = Mathf.Sqrt(1f - cos * cos);
             Vector3 jointGoal = a + axis * (upper * cos) + bend * (upper * sin);
             Quaternion swing = Quaternion.FromToRotation(j - a, jointGoal - a);
-            root.t.rotation = Quaternion.Slerp(Quaternion.identity, swing, blend) * root.t.rotation;
-            // The joint is read again after the root has swung, because the fold must start from
+            limb.t.rotation = Quaternion.Slerp(Quaternion.identity, swing, blend) * limb.t.rotation;
+            // The joint is read again after the limb has swung, because the fold must start from
             // where the swing moved it.
-            Vector3 jointNow = root.joint.t.position;
-            Quaternion fold = Quaternion.FromToRotation(EndPos(root) - jointNow, target - jointNow);
-            root.joint.t.rotation = Quaternion.Slerp(Quaternion.identity, fold, blend) * root.joint.t.rotation;
+            Vector3 jointNow = limb.joint.t.position;
+            Quaternion fold = Quaternion.FromToRotation(EndPos(limb) - jointNow, target - jointNow);
+            limb.joint.t.rotation = Quaternion.Slerp(Quaternion.identity, fold, blend) * limb.joint.t.rotation;
             return target;
         }
 
@@ -1147,7 +1147,7 @@ namespace DistractionGrenade
             if (ovr != null && ovr.NoReroot) return;
 
             Transform prefabRoot = enemy != null ? FindPrefabRoot() : null;
-            Transform P(Transform t)
+            Transform PrefabNode(Transform t)
             {
                 if (prefabRoot == null) return t;
                 Transform twin = Twin(root, t, prefabRoot);
@@ -1169,7 +1169,7 @@ namespace DistractionGrenade
 
             foreach (Bone limb in tops)
             {
-                Transform pt = P(limb.t);
+                Transform pt = PrefabNode(limb.t);
                 List<Vector3> corners = MeshCorners(pt, false);
                 if (corners.Count == 0) continue;
                 float extent = 0f;
@@ -1188,7 +1188,7 @@ namespace DistractionGrenade
                 foreach (Bone b in bones)
                 {
                     if (b == limb || b.part != limb.part || !b.t.IsChildOf(limb.t)) continue;
-                    Transform bt = P(b.t);
+                    Transform bt = PrefabNode(b.t);
                     List<Vector3> own = MeshCorners(bt, false);
                     if (own.Count == 0) continue;
                     float near = float.MaxValue;

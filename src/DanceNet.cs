@@ -163,11 +163,11 @@ internal static class DanceNet
         {
             if (!renderer.enabled) continue;
             if (renderer is not SkinnedMeshRenderer && renderer is not MeshRenderer) continue;
-            for (Transform stepper = renderer.transform; stepper != null; stepper = stepper.parent)
+            for (Transform node = renderer.transform; node != null; node = node.parent)
             {
-                counts.TryGetValue(stepper, out int prev);
-                counts[stepper] = prev + 1;
-                if (stepper == root) break;
+                counts.TryGetValue(node, out int prev);
+                counts[node] = prev + 1;
+                if (node == root) break;
             }
         }
 

@@ -159,9 +159,9 @@ public class DanceVariant : MonoBehaviour
     // its panels, a sting plays, and the name is updated.
     private IEnumerator ChosenShow()
     {
-        var dg = GetComponent<DistractionGrenadeItem>();
+        var grenade = GetComponent<DistractionGrenadeItem>();
         var disco = GetComponent<DiscoBallItem>();
-        if (dg != null) dg.Kick(0.8f);
+        if (grenade != null) grenade.Kick(0.8f);
         else if (disco != null) disco.Kick(0.8f);
         else StartCoroutine(GunPanels(0.8f));
         PlayOnce(Plugin.StingClip != null ? Plugin.StingClip : Plugin.ShuffleClip, 0.6f, 1f);
@@ -173,9 +173,9 @@ public class DanceVariant : MonoBehaviour
     // shuffle sound under it, slowing to a stop on the new dance.
     private IEnumerator RerollShow()
     {
-        var dg = GetComponent<DistractionGrenadeItem>();
+        var grenade = GetComponent<DistractionGrenadeItem>();
         var disco = GetComponent<DiscoBallItem>();
-        if (dg != null) dg.Kick(RerollSeconds);
+        if (grenade != null) grenade.Kick(RerollSeconds);
         else if (disco != null) disco.Kick(RerollSeconds);
         else StartCoroutine(GunPanels(RerollSeconds));
         PlayOnce(Plugin.ShuffleClip, 0.6f, 1f);

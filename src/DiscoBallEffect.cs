@@ -51,12 +51,12 @@ public class DiscoBallEffect : MonoBehaviour
         }
 
         // The facets glitter between flashes and throw beams from the ball.
-        var engine = FacetFlasher.Attach(go, material);
-        engine.Flashing = true;
-        engine.Interval = 0.10f;
-        engine.PerFlash = 6;
-        engine.Fade = 0.45f;
-        engine.EnableBeams(go.transform, Vector3.zero, 0.5f, 14f, 14f, 8);
+        var facets = FacetFlasher.Attach(go, material);
+        facets.Flashing = true;
+        facets.Interval = 0.10f;
+        facets.PerFlash = 6;
+        facets.Fade = 0.45f;
+        facets.EnableBeams(go.transform, Vector3.zero, 0.5f, 14f, 14f, 8);
 
         ball = go.transform;
 

@@ -296,8 +296,8 @@ namespace DistractionGrenade
                           - new Vector3(vel.x, 0f, vel.z) * 2.5f;
             rb.AddForce(force, ForceMode.Acceleration);
 
-            Vector3 fwd = transform.up;
-            Vector3 axis = Vector3.Cross(fwd, Vector3.up);
+            Vector3 up = transform.up;
+            Vector3 axis = Vector3.Cross(up, Vector3.up);
             // The torque axis is zero once the ball's up matches world up, so it rights itself
             // when tilted and otherwise only has its spin damped.
             rb.AddTorque(axis * 8f - rb.angularVelocity * 2f, ForceMode.Acceleration);
@@ -330,8 +330,8 @@ namespace DistractionGrenade
                 {
                     if (ep == null || !ep.Spawned || ep.Enemy == null) continue;
                     Enemy e = ep.Enemy;
-                    Vector3 ep_pos = e.CenterTransform != null ? e.CenterTransform.position : e.transform.position;
-                    if (Vector3.Distance(ep_pos, center) > radius) continue;
+                    Vector3 enemyPos = e.CenterTransform != null ? e.CenterTransform.position : e.transform.position;
+                    if (Vector3.Distance(enemyPos, center) > radius) continue;
 
                     int idx = SemiFunc.EnemyGetIndex(e);
                     if (idx < 0) continue;

@@ -65,11 +65,11 @@ internal static class EnemyOverrides
     {
         // Example: "Enemy - Heart Hugger(Clone)" gives "Heart Hugger", where 8 is the length of
         // "Enemy - ". Without an EnemyParent the transform's scene root is used.
-        var go = (enemy.EnemyParent != null ? enemy.EnemyParent.gameObject : enemy.transform.root.gameObject).name;
-        if (go.StartsWith("Enemy - ")) go = go.Substring(8);
-        int i = go.IndexOf("(Clone)");
-        if (i >= 0) go = go.Substring(0, i);
-        return go.Trim();
+        var name = (enemy.EnemyParent != null ? enemy.EnemyParent.gameObject : enemy.transform.root.gameObject).name;
+        if (name.StartsWith("Enemy - ")) name = name.Substring(8);
+        int i = name.IndexOf("(Clone)");
+        if (i >= 0) name = name.Substring(0, i);
+        return name.Trim();
     }
 
     /// <summary>The first transform under <paramref name="top"/> (itself included)

@@ -97,15 +97,15 @@ namespace DistractionGrenade
             int layer = gun.layer;
             GameObject hull = NewChild(gun.transform, "Distracto Mesh", layer, MeshOffset);
             hull.AddComponent<MeshFilter>().sharedMesh = mesh;
-            MeshRenderer gunR = hull.AddComponent<MeshRenderer>();
-            gunR.sharedMaterial = material;
+            MeshRenderer hullRenderer = hull.AddComponent<MeshRenderer>();
+            hullRenderer.sharedMaterial = material;
             // GunFacets looks up the MeshRenderer on its own object in Start, so it must sit on
             // the hull next to that renderer.
             hull.AddComponent<GunFacets>();
             // The pickup glow targets the hull, as vanilla's targets its own body.
             ItemLight light = gun.GetComponentInChildren<ItemLight>(true);
             if (light != null)
-                light.meshRenderers = new List<MeshRenderer> { gunR };
+                light.meshRenderers = new List<MeshRenderer> { hullRenderer };
             // The hull plus this offset is where the barrel ends.
             itemGun.gunMuzzle.localPosition = MeshOffset + DistractoModel.Muzzle;
             // Clears any vanilla tilt so shots leave along the parent's +Z.
@@ -115,13 +115,13 @@ namespace DistractionGrenade
             {
                 // Parented to the trigger so it follows the trigger's own motion.
                 GameObject nub = NewChild(trigger, "Distracto Trigger", layer, Vector3.zero);
-                MeshBuilder t = new MeshBuilder();
+                MeshBuilder builder = new MeshBuilder();
                 // The box spans y -0.024 to 0, so its top meets the trigger pivot. The radius
                 // 0.0025 is under the 0.00297 cap from the smallest half-size, so it is not
                 // reduced.
-                t.RoundedBox(new Vector3(0f, -0.012f, 0f), new Vector3(0.004f, 0.012f, 0.003f), 0.0025f, 1,
+                builder.RoundedBox(new Vector3(0f, -0.012f, 0f), new Vector3(0.004f, 0.012f, 0.003f), 0.0025f, 1,
                     f => new UvRect(0.52f, 0.78f, 0.60f, 0.86f));
-                nub.AddComponent<MeshFilter>().sharedMesh = t.ToMesh("Distracto Trigger");
+                nub.AddComponent<MeshFilter>().sharedMesh = builder.ToMesh("Distracto Trigger");
                 nub.AddComponent<MeshRenderer>().sharedMaterial = material;
             }
             return true;
@@ -180,8 +180,8 @@ namespace DistractionGrenade
             copy.wrapMode = TextureWrapMode.Repeat;
             // Same name order as Apply uses, so the slot replaced is the one the shared atlas went
             // into.
-            foreach (string nm in new[] { "_EmissionTexture", "_EmissionMap" })
-                if (m.HasProperty(nm)) { m.SetTexture(nm, copy); break; }
+            foreach (string property in new[] { "_EmissionTexture", "_EmissionMap" })
+                if (m.HasProperty(property)) { m.SetTexture(property, copy); break; }
             Facets = FacetFlasher.AttachRegion(gameObject, copy,
                 DistractoModel.FacetX, DistractoModel.FacetY, DistractoModel.CellW, DistractoModel.CellH);
             // These positions are in the hull's own space, which already sits at MeshOffset, so

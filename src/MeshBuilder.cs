@@ -151,19 +151,19 @@ namespace DistractionGrenade
             Vector3 axis = Vector3.forward;
             // seg+1 vertices per ring. The last repeats the first position so u reaches 1 at the
             // seam. seg must be at least 1.
-            int[] o = new int[seg + 1];
-            int[] m = new int[seg + 1];
+            int[] back = new int[seg + 1];
+            int[] front = new int[seg + 1];
             for (int i = 0; i <= seg; i++)
             {
                 float ang = i * 2f * Mathf.PI / seg;
                 Vector3 r = new Vector3(Mathf.Cos(ang), Mathf.Sin(ang), 0f);
                 float u = (float)i / seg;
-                o[i] = AddVertex(baseC + r * radius, r, side.Map(u, 0f));
+                back[i] = AddVertex(baseC + r * radius, r, side.Map(u, 0f));
                 // Side normals stay radial and ignore the slope a taper adds.
-                m[i] = AddVertex(baseC + r * (radius * taper) + axis * length, r, side.Map(u, 1f));
+                front[i] = AddVertex(baseC + r * (radius * taper) + axis * length, r, side.Map(u, 1f));
             }
             for (int i = 0; i < seg; i++)
-                Quad(o[i], o[i + 1], m[i + 1], m[i]);
+                Quad(back[i], back[i + 1], front[i + 1], front[i]);
             Disc(baseC + axis * length, radius * taper, axis, seg, cap);
             if (backCap)
                 Disc(baseC, radius, -axis, seg, cap);
@@ -270,10 +270,10 @@ namespace DistractionGrenade
             // Returns with no geometry added.
             if (rOuter <= rInner || height <= 0f) return;
             Vector3 axis = Vector3.forward;
-            int[] up = new int[seg + 1];
-            int[] upTop = new int[seg + 1];
-            int[] ins = new int[seg + 1];
-            int[] insTop = new int[seg + 1];
+            int[] outer = new int[seg + 1];
+            int[] outerTop = new int[seg + 1];
+            int[] inner = new int[seg + 1];
+            int[] innerTop = new int[seg + 1];
             int[] topIn = new int[seg + 1];
             int[] topOut = new int[seg + 1];
             int[] botIn = new int[seg + 1];
@@ -283,10 +283,10 @@ namespace DistractionGrenade
                 float ang = i * 2f * Mathf.PI / seg;
                 Vector3 r = new Vector3(Mathf.Cos(ang), Mathf.Sin(ang), 0f);
                 float u = (float)i / seg;
-                up[i] = AddVertex(c + r * rOuter, r, side.Map(u, 0f));
-                upTop[i] = AddVertex(c + r * rOuter + axis * height, r, side.Map(u, 1f));
-                ins[i] = AddVertex(c + r * rInner, -r, side.Map(u, 0f));
-                insTop[i] = AddVertex(c + r * rInner + axis * height, -r, side.Map(u, 1f));
+                outer[i] = AddVertex(c + r * rOuter, r, side.Map(u, 0f));
+                outerTop[i] = AddVertex(c + r * rOuter + axis * height, r, side.Map(u, 1f));
+                inner[i] = AddVertex(c + r * rInner, -r, side.Map(u, 0f));
+                innerTop[i] = AddVertex(c + r * rInner + axis * height, -r, side.Map(u, 1f));
                 // Front and back faces get their own vertices with axial normals. Face v is 0 at
                 // the inner edge and 1 at the outer.
                 topIn[i] = AddVertex(c + r * rInner + axis * height, axis, face.Map(u, 0f));
@@ -296,8 +296,8 @@ namespace DistractionGrenade
             }
             for (int i = 0; i < seg; i++)
             {
-                Quad(up[i], up[i + 1], upTop[i + 1], upTop[i]);
-                Quad(ins[i], ins[i + 1], insTop[i + 1], insTop[i]);
+                Quad(outer[i], outer[i + 1], outerTop[i + 1], outerTop[i]);
+                Quad(inner[i], inner[i + 1], innerTop[i + 1], innerTop[i]);
                 Quad(topIn[i], topIn[i + 1], topOut[i + 1], topOut[i]);
                 Quad(botIn[i], botIn[i + 1], botOut[i + 1], botOut[i]);
             }
