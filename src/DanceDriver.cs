@@ -236,12 +236,12 @@ namespace DistractionGrenade
                     // A node with both left and right limbs below it is a shared parent. Driving
                     // it would swing both sides at once.
                     if (HoldsBothSides(t, ArmRx)) continue;
-                    part = Side(t, name) ? Part.ArmL : Part.ArmR;
+                    part = IsLeft(t, name) ? Part.ArmL : Part.ArmR;
                 }
                 else if (LegRx.IsMatch(name))
                 {
                     if (HoldsBothSides(t, LegRx)) continue;
-                    part = Side(t, name) ? Part.LegL : Part.LegR;
+                    part = IsLeft(t, name) ? Part.LegL : Part.LegR;
                 }
                 else if (HeadRx.IsMatch(name)) part = Part.Head;
                 else if (SpineRx.IsMatch(name)) part = Part.Spine;
@@ -841,7 +841,7 @@ namespace DistractionGrenade
             return false;
         }
 
-        bool Side(Transform t, string name)
+        bool IsLeft(Transform t, string name)
         {
             bool left = LeftRx.IsMatch(name);
             bool right = RightRx.IsMatch(name);
