@@ -87,8 +87,8 @@ internal static class BallItemBuilder
         if (brass.HasProperty("_Smoothness")) { brass.SetFloat("_Smoothness", 0.75f); }
         GrenadeLook.SetTexture(brass, Texture2D.whiteTexture);
 
-        // Half of Diameter. The cap and the ring are placed from this height.
-        const float Top = 0.15f;
+        // The cap and the ring are placed from this height.
+        const float Top = Diameter / 2f;
         var cap = new GameObject("Cap");
         cap.transform.SetParent(clone.transform, false);
         cap.transform.localPosition = new Vector3(0f, Top - 0.004f, 0f);
